@@ -9,17 +9,6 @@ using System.Runtime.InteropServices;
 using System.Collections.Generic;
 using ForkliftImport;
 
-public class BravarioServerConnectException : Exception
-{
-    public BravarioServerConnectException()
-    {
-    }
-
-    public BravarioServerConnectException(string Message) : base(Message)
-    {
-    }
-}
-
 public static class BravarioServerConnect
 {
     public const string MainPipe = "AMIBravarioMainConnection940424B5-ED1B-4554-946D-62D95E642B38";

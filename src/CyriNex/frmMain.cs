@@ -405,7 +405,7 @@ namespace CyriNex
                     }
                     finally
                     {
-                        lock (Bravario)
+                        lock (this)
                         {
                             Bravario = null;
                         }
@@ -485,6 +485,9 @@ namespace CyriNex
                                         // can be told apart from the old one that is still
                                         // running. Only a matching PID leads to the kill.
                                         int OldPID = Bravario.Id;
+                                        // RequestRestart waits for a reply, so it is answered before the bounce.
+                                        byte[] Reply = System.Text.Encoding.ASCII.GetBytes("1|Result=OK");
+                                        WindowsAPIFunctions.WriteFile(RunnerPipe, Reply, (uint)Reply.Length, out cbBytesReadorLeftThisMsg, 0);
                                         MDBUtilityLog.WriteToMDBUtilityLog(67, "WaitForBounceRequests: Sending an exit request to Silent Bravario Server", "MF.328");
                                         // The exit request is tried first and the kill below is
                                         // used only if the process is still the same one after 3
@@ -590,7 +593,7 @@ namespace CyriNex
                                     MDBUtilityLog.WriteToMDBUtilityLog(75, "MonitorSilentBravario: NologPing returned blank string", "MF.384");
                                 }
                             }
-                            catch (Exception ERR)
+                            catch (Exception ERR) when (!(ERR is ThreadAbortException))
                             {
                                 FailCount++;
                                 MDBUtilityLog.WriteToMDBUtilityLog(75, "MonitorSilentBravario: NologPing exception: " + ERR.GetType().ToString() + " " + ERR.Message, "MF.388");
@@ -614,7 +617,7 @@ namespace CyriNex
                             System.Threading.Thread.Sleep(MonitorDelaySeconds * 1000);
                         }
                     }
-                    catch (Exception ERR)
+                    catch (Exception ERR) when (!(ERR is ThreadAbortException))
                     {
                         MDBUtilityLog.WriteToMDBUtilityLog(75, "MonitorSilentBravario: Exception: " + ERR.GetType().ToString() + " " + ERR.Message, "MF.399");
                     }

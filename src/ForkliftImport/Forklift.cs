@@ -4,6 +4,12 @@ using System.Runtime.InteropServices;
 
 namespace ForkliftImport {
     public static class Forklift {
+        // Mono cannot marshal AnsiBStr, so the Mono build passes plain C strings.
+#if MONO
+        private const UnmanagedType StringType = UnmanagedType.LPStr;
+#else
+        private const UnmanagedType StringType = UnmanagedType.AnsiBStr;
+#endif
         /// <summary>
         /// Option flags for the Options argument of TruncateString; they are powers of two so they
         /// can be combined, e.g. TS_PRINTABLE | TS_ELLIPSES = 6.
@@ -31,15 +37,15 @@ namespace ForkliftImport {
         /// StartDebugLog should run before the other logging calls; StopDebugLog ends the log.
         /// </summary>
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_start_debug_log@12")]
-        public static extern void StartDebugLog([MarshalAs(UnmanagedType.AnsiBStr)] string RegistryRoot, [MarshalAs(UnmanagedType.AnsiBStr)] string IniFile, [MarshalAs(UnmanagedType.AnsiBStr)] string FilesFile);
+        public static extern void StartDebugLog([MarshalAs(StringType)] string RegistryRoot, [MarshalAs(StringType)] string IniFile, [MarshalAs(StringType)] string FilesFile);
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_stop_debug_log@0")]
         public static extern void StopDebugLog();
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_enter_function@16")]
-        public static extern int EnterFunction([MarshalAs(UnmanagedType.AnsiBStr)] string FileName, int Line, int Log, [MarshalAs(UnmanagedType.AnsiBStr)] string Text);
+        public static extern int EnterFunction([MarshalAs(StringType)] string FileName, int Line, int Log, [MarshalAs(StringType)] string Text);
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_exit_function@4")]
         public static extern void RawExitFunction(int Handle);
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_set_exit_message@8")]
-        public static extern void SetExitMessage(int Handle, [MarshalAs(UnmanagedType.AnsiBStr)] string Message);
+        public static extern void SetExitMessage(int Handle, [MarshalAs(StringType)] string Message);
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_is_logged@4")]
         public static extern void IsLogged(int Handle);
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_recurse_level@4")]
@@ -52,13 +58,13 @@ namespace ForkliftImport {
         /// The native side writes into Buffer, and BufferLength gives its size in characters.
         /// </summary>
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_generate_call_stack@16")]
-        public static extern void GenerateCallStack([MarshalAs(UnmanagedType.AnsiBStr)] string Buffer, int BufferLength, int OmitTop, int ShowAll);
+        public static extern void GenerateCallStack([MarshalAs(StringType)] string Buffer, int BufferLength, int OmitTop, int ShowAll);
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_dump_profile_report@0")]
         public static extern void DumpProfileReport();
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_log_message@4")]
-        public static extern void LogMessage([MarshalAs(UnmanagedType.AnsiBStr)] string Text);
+        public static extern void LogMessage([MarshalAs(StringType)] string Text);
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_log_message_nonl@4")]
-        public static extern void LogMessageNoNL([MarshalAs(UnmanagedType.AnsiBStr)] string Text);
+        public static extern void LogMessageNoNL([MarshalAs(StringType)] string Text);
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_dump_memory@8")]
         public static extern void DumpMemory(IntPtr Start, int Length);
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_function_indent@0")]
@@ -76,7 +82,7 @@ namespace ForkliftImport {
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_log_function_time@0")]
         public static extern void LogFunctionTime();
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_truncate_string@12")]
-        public static extern byte[] TruncateString([MarshalAs(UnmanagedType.AnsiBStr)] string Text, int Length, int Options);
+        public static extern byte[] TruncateString([MarshalAs(StringType)] string Text, int Length, int Options);
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_is_log_constructed@0")]
         public static extern int IsLogConstructed();
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_debug_log_flush@0")]
@@ -102,9 +108,9 @@ namespace ForkliftImport {
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_debug_log_restore_auto_censor@0")]
         public static extern void DebugLogRestoreAutoCensor();
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_should_be_logged@12")]
-        public static extern int ShouldBeLogged([MarshalAs(UnmanagedType.AnsiBStr)] string FileName, int Line, [MarshalAs(UnmanagedType.AnsiBStr)] string FunctionName);
+        public static extern int ShouldBeLogged([MarshalAs(StringType)] string FileName, int Line, [MarshalAs(StringType)] string FunctionName);
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_add_file_options@20")]
-        public static extern void AddFileOptions([MarshalAs(UnmanagedType.AnsiBStr)] string FileName, int Line, [MarshalAs(UnmanagedType.AnsiBStr)] string FunctionName, int Logged, int Paranoia);
+        public static extern void AddFileOptions([MarshalAs(StringType)] string FileName, int Line, [MarshalAs(StringType)] string FunctionName, int Logged, int Paranoia);
 
         // Helpers
 

@@ -6,11 +6,24 @@ using ForkliftImport;
 namespace MariaDB
 {
     /// <summary>
+    /// ActionSub values of the programs that log through MDBUtilityLog.
+    /// </summary>
+    public static class DLProgram
+    {
+        public const int MDUtility = DLLog.DLAS_SILENT_BRAVARIO_UTILITY;
+    }
+
+    /// <summary>
     /// One instance holds the fields of a single DLLog row. Callers use the static WriteDLLog
     /// overloads, which fill an instance, insert it and dispose it.
     /// </summary>
     internal class DLLog : IDisposable
     {
+        public enum DLActions
+        {
+            DLA_DIAGNOSTIC_INFO = DLAS_CYRINEX
+        }
+
         // Aggregate event types
         public const int DLA_DOWNLOAD = 1;
         public const int DLA_FILE_LOAD = 2;

@@ -1,0 +1,39 @@
+using System.IO;
+using System.Windows.Forms;
+using Xunit;
+
+public class LogTests
+{
+    [Fact]
+    public void LinesGoToBacklogFileWindowAndDLLogAsTheirFlagsSay()
+    {
+        string Agency = TestRoot.NewAgency();
+        string Programs = TestRoot.MakePrograms(Agency, "");
+        MariaDB.MDBUtilities.SetConnectionString(TestRoot.SampleEmpfiles);
+        MDBUtilityLog.DLLogAgency = Agency;
+        TextBox Window = new TextBox();
+        MDBUtilityLog.SetPaths("", "", null, false, "TST");
+        int Errors = MDBUtilityLog.GetErrorCount();
+        int Warnings = MDBUtilityLog.GetWarningCount();
+
+        MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfError | MDBUtilityLog.lfWriteToDLLog, "held\r\nin backlog", "T.1");
+        Assert.False(File.Exists(TestRoot.Log(Programs)));
+        MDBUtilityLog.SetPaths(Path.GetDirectoryName(Programs), "programs", Window, false, "TST");
+        MDBUtilityLog.IndentLog();
+        MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfWindow | MDBUtilityLog.lfWarning | MDBUtilityLog.lfDontTallyError, "window only");
+        MDBUtilityLog.UnindentLog();
+
+        string Log = File.ReadAllText(TestRoot.Log(Programs));
+        Assert.Contains(" ERROR", Log);
+        Assert.Contains("|10113| held\r\n", Log);
+        Assert.Contains("|10113| in backlog\r\n", Log);
+        Assert.DoesNotContain("window only", Log);
+        Assert.Contains("      W   window only\r\n", Window.Text);
+        Assert.DoesNotContain("held", Window.Text);
+        Assert.Equal(Errors + 2, MDBUtilityLog.GetErrorCount());
+        Assert.Equal(Warnings, MDBUtilityLog.GetWarningCount());
+        string Row = TestRoot.DLLogRow(Agency, "in backlog");
+        Assert.Contains("SourceID=T.1;", Row);
+        Assert.Contains("Action=102;ActionSub=27;Status=2;", Row);
+    }
+}

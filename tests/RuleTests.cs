@@ -1,0 +1,46 @@
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.IO;
+using Xunit;
+
+public class RuleTests
+{
+    [Fact]
+    public void GetSettingFallsBackToItsDefaults()
+    {
+        string Ini = Path.GetTempFileName();
+        File.WriteAllText(Ini, "[Other]\nName=wrong\n[ settings ]\n NAME = \"quoted value\" \nCount=12\nBad Count=x\nOn=1\nOff=T\nEmpty=\n");
+        Assert.Equal("quoted value", SilentBravarioConfiguration.GetSetting(Ini, "Settings", "name", "default"));
+        Assert.Equal("default", SilentBravarioConfiguration.GetSetting(Ini, "Settings", "Missing", "default"));
+        Assert.Equal("default", SilentBravarioConfiguration.GetSetting(Ini, "Settings", "Empty", "default"));
+        Assert.Equal("default", SilentBravarioConfiguration.GetSetting(Ini + ".none", "Settings", "Name", "default"));
+        Assert.Equal(12, SilentBravarioConfiguration.GetSetting(Ini, "Settings", "Count", 5));
+        Assert.Equal(5, SilentBravarioConfiguration.GetSetting(Ini, "Settings", "Bad Count", 5));
+        Assert.Equal(5, SilentBravarioConfiguration.GetSetting(Ini, "Settings", "Missing", 5));
+        Assert.True(SilentBravarioConfiguration.GetSetting(Ini, "Settings", "On", false));
+        Assert.False(SilentBravarioConfiguration.GetSetting(Ini, "Settings", "Off", true));
+        Assert.False(SilentBravarioConfiguration.GetSetting(Ini, "Settings", "Missing", true));
+    }
+
+    [Fact]
+    public void JoinAndBreakKeepEscapedPipesAndBackslashes()
+    {
+        string[] Fields = { "a|b", "c\\", "", "d\\|e" };
+        string Joined = BravarioUtilityFunctions.JoinStrings(Fields);
+        Assert.Equal("a\\|b|c\\\\||d\\\\\\|e", Joined);
+        Assert.Equal(new List<string>(Fields), BravarioUtilityFunctions.BreakString(Joined));
+        Assert.Equal(new List<string> { "a", "" }, BravarioUtilityFunctions.BreakString("a|"));
+        Assert.Empty(BravarioUtilityFunctions.BreakString(""));
+    }
+
+    [Fact]
+    public void FillCollectionNamesFieldsWithoutEqualsBad()
+    {
+        NameValueCollection NVC = BravarioUtilityFunctions.StringToCollection("1|Result=OK|junk|Formula=a=b|more");
+        Assert.Equal(new[] { "Result", "Bad0", "Formula", "Bad1" }, NVC.AllKeys);
+        Assert.Equal("OK", NVC.Get("Result"));
+        Assert.Equal("junk", NVC.Get("Bad0"));
+        Assert.Equal("a=b", NVC.Get("Formula"));
+        Assert.Equal("more", NVC.Get("Bad1"));
+    }
+}
