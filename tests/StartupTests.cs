@@ -36,4 +36,25 @@ public class StartupTests
             }
         }
     }
+
+    [Fact]
+    public void AutoStartsTheServerMonitorAndBounceWatcherFromTheIni()
+    {
+        string Programs = TestRoot.MakePrograms(TestRoot.NewAgency(), "Monitor Silent Bravario Server=1\nWatch For Bounce Requests=1\n");
+        using (var CyriNex = TestRoot.StartCyriNex(Programs, "-auto test.ini"))
+        {
+            string Log = TestRoot.WaitFor(TestRoot.Log(Programs), "Starting Bravario, PID=");
+            int PID = int.Parse(Log.Substring(Log.IndexOf("PID=") + 4).Split(',')[0]);
+            try
+            {
+                string Trace = TestRoot.WaitFor(Path.Combine(Programs, "forklift.log"), "Enter frmMain.WaitForBounceRequests()");
+                Assert.Contains("Enter frmMain.MonitorSilentBravario(...)", Trace);
+            }
+            finally
+            {
+                CyriNex.Kill();
+                MainForm.Signal(PID, "KILL");
+            }
+        }
+    }
 }
