@@ -10,3 +10,4 @@ mkdir -p out
 gcc -shared -fPIC -O2 -o out/libkernel32.so stubs/kernel32/kernel32.c -lpthread
 gcc -shared -fPIC -O2 -o out/libfklftgls.so stubs/fklftgls/fklftgls.c -lpthread
 dotnet build tests/CyriNex.Tests.csproj -nologo -v q
+dotnet build example/Example.csproj -nologo -v q

@@ -141,7 +141,7 @@ namespace ForkliftImport {
         public static void ExitFunction(System.Collections.Specialized.NameValueCollection Returning) {
             // String concatenation with an array prints the array's type name, not the keys
             // themselves.
-            SetExitMessage(0, "Result=" + Returning.AllKeys);
+            SetExitMessage(0, "Result=" + Returning?.AllKeys);
             RawExitFunction(0);
         }
         /// <summary>
