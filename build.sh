@@ -2,7 +2,7 @@
 # Builds CyriNex, the stand-ins in stubs/ and the tests into out/, installing what a new machine lacks.
 set -e
 cd "$(dirname "$0")"
-if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v mysqld >/dev/null || ! command -v xauth >/dev/null; then
+if ! dpkg -s mono-devel xvfb xauth mariadb-server >/dev/null 2>&1; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y mono-devel xvfb xauth mariadb-server
 fi

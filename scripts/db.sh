@@ -2,6 +2,7 @@
 # Starts MariaDB on this machine if it is not running, creates the database and user that
 # sample/programs/empfiles.ini names, and loads the DLLog schema.
 set -e
+export PATH="$PATH:/usr/sbin:/sbin"
 cd "$(dirname "$0")/.."
 setting() { sed -n "s/^$1=//p" sample/programs/empfiles.ini | tr -d '\r'; }
 if ! mysqladmin ping >/dev/null 2>&1; then

@@ -13,6 +13,8 @@ public class LogTests
         MDBUtilityLog.DLLogAgency = Agency;
         TextBox Window = new TextBox();
         MDBUtilityLog.SetPaths("", "", null, false, "TST");
+        string Called = "";
+        MDBUtilityLog.SetLogCallback((Flags, Increment, S) => Called += Flags + "," + Increment + "," + S + ";");
         int Errors = MDBUtilityLog.GetErrorCount();
         int Warnings = MDBUtilityLog.GetWarningCount();
 
@@ -21,7 +23,9 @@ public class LogTests
         MDBUtilityLog.SetPaths(Path.GetDirectoryName(Programs), "programs", Window, false, "TST");
         MDBUtilityLog.IndentLog();
         MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfWindow | MDBUtilityLog.lfWarning | MDBUtilityLog.lfDontTallyError, "window only");
+        MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfDontLogCallback, "not called back");
         MDBUtilityLog.UnindentLog();
+        MDBUtilityLog.SetLogCallback(null);
 
         string Log = File.ReadAllText(TestRoot.Log(Programs));
         Assert.Contains(" ERROR", Log);
@@ -30,6 +34,7 @@ public class LogTests
         Assert.DoesNotContain("window only", Log);
         Assert.Contains("      W   window only\r\n", Window.Text);
         Assert.DoesNotContain("held", Window.Text);
+        Assert.Equal("73,0,held;73,0,in backlog;38,1,window only;", Called);
         Assert.Equal(Errors + 2, MDBUtilityLog.GetErrorCount());
         Assert.Equal(Warnings, MDBUtilityLog.GetWarningCount());
         string Row = TestRoot.DLLogRow(Agency, "in backlog");

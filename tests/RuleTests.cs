@@ -43,4 +43,31 @@ public class RuleTests
         Assert.Equal("a=b", NVC.Get("Formula"));
         Assert.Equal("more", NVC.Get("Bad1"));
     }
+
+    [Fact]
+    public void GetServerNameReadsOnlyALowerCaseDataSource()
+    {
+        Assert.Equal("db1", BravarioServerConnect.GetServerName("user id=x;data source=db1;password=y"));
+        Assert.Equal("", BravarioServerConnect.GetServerName("Data Source=db1;data source="));
+        Assert.Equal(".", BravarioServerConnect.GetServerName(7));
+    }
+
+    [Fact]
+    public void ForkliftHelpersLogResultsAndExceptionsWhateverTheLevel()
+    {
+        ForkliftImport.Forklift.StartDebugLog("", "", "");
+        string Marker = System.Guid.NewGuid().ToString();
+        ForkliftImport.Forklift.EnterFunction(Marker);
+        ForkliftImport.Forklift.ExitFunction(true);
+        ForkliftImport.Forklift.DebugLogSetLevel(ForkliftImport.Forklift.DLL_LOG_NOTHING);
+        ForkliftImport.Forklift.LogMessage("silenced " + Marker);
+        ForkliftImport.Forklift.LogException(new System.InvalidOperationException("boom " + Marker));
+        Assert.Equal(ForkliftImport.Forklift.DLL_LOG_NOTHING, ForkliftImport.Forklift.DebugLogGetLevel());
+        ForkliftImport.Forklift.DebugLogSetLevel(ForkliftImport.Forklift.DLL_LOG_DEFAULT);
+        string Trace = File.ReadAllText("forklift.log");
+        Assert.Contains("Enter " + Marker + "\n", Trace);
+        Assert.Contains("Exit Result=T\n", Trace.Substring(Trace.IndexOf(Marker)));
+        Assert.DoesNotContain("silenced " + Marker, Trace);
+        Assert.Contains("Exception System.InvalidOperationException: boom " + Marker, Trace);
+    }
 }
