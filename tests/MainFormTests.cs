@@ -86,6 +86,8 @@ public class MainFormTests
             Assert.True(WindowsAPIFunctions.WriteFile(Pipe, Message, (uint)Message.Length, out Written, 0));
             WindowsAPIFunctions.CloseHandle(Pipe);
             TestRoot.WaitFor(Main.Log, "WaitForBounceRequests: Unknown message recieved: Xylophone");
+            // Closing while the watcher still writes this line to DLLog would abort it mid-write.
+            TestRoot.WaitForDLLog(Main.Agency, "WaitForBounceRequests: Unknown message recieved: Xylophone");
         }
     }
 

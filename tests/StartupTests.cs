@@ -19,12 +19,7 @@ public class StartupTests
                 Assert.Contains("Silent Bravario configuration file ..\\programs\\test.ini", Log);
                 Assert.Contains("Using empfiles " + Path.Combine(Programs, "empfiles.ini"), Log);
                 Assert.Contains("BravarioStartupSeconds=1, MonitorDelaySeconds=1", Log);
-                string Row = "";
-                for (int i = 0; i < 50 && Row == ""; i++)
-                {
-                    System.Threading.Thread.Sleep(100);
-                    Row = TestRoot.DLLogRow(Agency, "CyriNex is starting");
-                }
+                string Row = TestRoot.WaitForDLLog(Agency, "CyriNex is starting");
                 Assert.Contains("Operator=TST;SourceID=MF.192;", Row);
                 Assert.Contains("Silent=1;", Row);
                 Assert.Contains("ItemType=NSR;", Row);

@@ -83,6 +83,21 @@ static class TestRoot
         }
     }
 
+    /// <summary>
+    /// Waits for the DLLog row of an agency and description; fails after Seconds.
+    /// </summary>
+    public static string WaitForDLLog(string Agency, string Description, int Seconds = 10)
+    {
+        string Row = "";
+        for (int i = 0; i < Seconds * 10 && Row == ""; i++)
+        {
+            Thread.Sleep(100);
+            Row = DLLogRow(Agency, Description);
+        }
+        Assert.NotEqual("", Row);
+        return Row;
+    }
+
     public static string NewAgency()
     {
         return Guid.NewGuid().ToString("N").Substring(0, 8);

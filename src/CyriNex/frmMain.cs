@@ -485,7 +485,8 @@ namespace CyriNex
                                         // can be told apart from the old one that is still
                                         // running. Only a matching PID leads to the kill.
                                         int OldPID = Bravario.Id;
-                                        // RequestRestart waits for a reply, so it is answered before the bounce.
+                                        // RequestRestart waits for a reply, so it is
+                                        // answered before the bounce.
                                         byte[] Reply = System.Text.Encoding.ASCII.GetBytes("1|Result=OK");
                                         WindowsAPIFunctions.WriteFile(RunnerPipe, Reply, (uint)Reply.Length, out cbBytesReadorLeftThisMsg, 0);
                                         MDBUtilityLog.WriteToMDBUtilityLog(67, "WaitForBounceRequests: Sending an exit request to Silent Bravario Server", "MF.328");
