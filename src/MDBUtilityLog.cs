@@ -121,10 +121,19 @@ public static class MDBUtilityLog
                     {
                         // The text box gets a shorter line than the file: time, level and
                         // indentation, with no date or user.
-                        MDUmmoLog.Text += DateTime.Now.ToString("HH:mm:ss") + " " + GetLevel(Flags).PadLeft(6) + " " + GetIndentation() + S + "\r\n";
-                        MDUmmoLog.SelectionLength = 0;
-                        MDUmmoLog.SelectionStart = MDUmmoLog.TextLength;
-                        MDUmmoLog.ScrollToCaret();
+                        var WindowLine = DateTime.Now.ToString("HH:mm:ss") + " " + GetLevel(Flags).PadLeft(6) + " " + GetIndentation() + S + "\r\n";
+                        MethodInvoker AppendWindowLine = delegate
+                        {
+                            MDUmmoLog.Text += WindowLine;
+                            MDUmmoLog.SelectionLength = 0;
+                            MDUmmoLog.SelectionStart = MDUmmoLog.TextLength;
+                            MDUmmoLog.ScrollToCaret();
+                        };
+                        // A line logged on another thread is appended on the text box's own
+                        // thread. BeginInvoke does not wait: that thread may be waiting for
+                        // LockString, which this writer holds.
+                        if (MDUmmoLog.InvokeRequired) MDUmmoLog.BeginInvoke(AppendWindowLine);
+                        else AppendWindowLine();
                     }
                     // Configured is read as a static property here on purpose; the other way of
                     // checking it hangs when running the Launcher.

@@ -1,4 +1,6 @@
 using System.IO;
+using System.Linq;
+using System.Threading;
 using Xunit;
 
 public class StartupTests
@@ -51,5 +53,50 @@ public class StartupTests
                 MainForm.Signal(PID, "KILL");
             }
         }
+    }
+
+    [Fact]
+    public void KeepRunningWithTheWindowShownSurvivesRepeatedKills()
+    {
+        string Programs = TestRoot.MakePrograms(TestRoot.NewAgency(), "");
+        using (var CyriNex = TestRoot.StartCyriNex(Programs, "-auto test.ini"))
+        {
+            int Server = 0;
+            try
+            {
+                for (int Kill = 0; Kill <= 12; Kill++)
+                {
+                    int Killed = Server;
+                    for (int i = 0; i < 300 && (Server == 0 || Server == Killed); i++)
+                    {
+                        Thread.Sleep(100);
+                        Server = ServerOf(CyriNex.Id);
+                    }
+                    Assert.False(CyriNex.HasExited, "CyriNex ended after kill " + Kill);
+                    Assert.True(Server != 0 && Server != Killed, "no new server after kill " + Kill);
+                    if (Kill < 12) MainForm.Signal(Server, "KILL");
+                }
+            }
+            finally
+            {
+                CyriNex.Kill();
+                if (Server != 0) MainForm.Signal(Server, "KILL");
+            }
+        }
+    }
+
+    /// <summary>
+    /// The PID of a live child process of Parent, the server that CyriNex started, or 0.
+    /// </summary>
+    static int ServerOf(int Parent)
+    {
+        foreach (string Stat in Directory.GetDirectories("/proc").Select(D => Path.Combine(D, "stat")).Where(File.Exists))
+        {
+            string[] Fields;
+            try { Fields = File.ReadAllText(Stat).Split(')').Last().Trim().Split(' '); }
+            catch (IOException) { continue; }
+            if (Fields[0] != "Z" && Fields[1] == Parent.ToString()) return int.Parse(Path.GetFileName(Path.GetDirectoryName(Stat)));
+        }
+        return 0;
     }
 }
