@@ -29,7 +29,7 @@ public static class MDBUtilityLog
     private static int LogIndention = 0;
     private static List<string> Backlog = null;
     private static LogCallbackDelegate LogCallback = null;
-    private static bool Recursed = false;
+    [ThreadStatic] private static bool Recursed = false;
     private static int WarningCount = 0;
     private static int ErrorCount = 0;
     /// <summary>
@@ -58,8 +58,8 @@ public static class MDBUtilityLog
     public static void WriteToMDBUtilityLog(int Flags, string S, string SourceID)
     {
         Forklift.EnterFunction("MDBUtilityLog.cs", 126, 1, string.Format("MDBUtilityLog.WriteToMDBUtilityLog(Flags={0}, S=\"{1}\")", Flags, S));
-        // A call made while another write is in progress (for example from the callback or the
-        // database log) is dropped, not queued.
+        // A call made from inside a write on the same thread (for example from the callback or the
+        // database log) is dropped, not queued; a write on another thread waits for LockString.
         if (Recursed) return;
         try
         {

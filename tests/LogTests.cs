@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -40,5 +41,30 @@ public class LogTests
         string Row = TestRoot.DLLogRow(Agency, "in backlog");
         Assert.Contains("SourceID=T.1;", Row);
         Assert.Contains("Action=102;ActionSub=27;Status=2;", Row);
+    }
+
+    [Fact]
+    public void WriteFromAnotherThreadWaitsForTheWriteInProgressAndOneFromItsCallbackIsDropped()
+    {
+        string Programs = TestRoot.MakePrograms(TestRoot.NewAgency(), "");
+        MDBUtilityLog.SetPaths(Path.GetDirectoryName(Programs), "programs", null, false, "TST");
+        Thread Other = new Thread(() => MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile, "from another thread"));
+        MDBUtilityLog.SetLogCallback((Flags, Increment, S) =>
+        {
+            if (S != "first") return;
+            Other.Start();
+            // The other thread is now waiting for the lock, or it has returned without writing.
+            SpinWait.SpinUntil(() => (Other.ThreadState & (ThreadState.WaitSleepJoin | ThreadState.Stopped)) != 0, 5000);
+            MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile, "from the callback");
+        });
+
+        MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile, "first");
+        Other.Join();
+        MDBUtilityLog.SetLogCallback(null);
+
+        string Log = File.ReadAllText(TestRoot.Log(Programs));
+        Assert.Contains("| first\r\n", Log);
+        Assert.Contains("| from another thread\r\n", Log);
+        Assert.DoesNotContain("from the callback", Log);
     }
 }
