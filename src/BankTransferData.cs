@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.OleDb;
+using System.Globalization;
 
 /// <summary>
 /// Holds the values for a transfer between bank accounts as public fields, so nothing normalizes
@@ -77,9 +78,9 @@ public class BankTransferData
       SL.Add("Agency=" + Agency);
       SL.Add("SourceBank=" + SourceBank);
       SL.Add("DestinationBank=" + DestinationBank);
-      SL.Add("Amount=" + Amount.ToString());
+      SL.Add("Amount=" + Amount.ToString(CultureInfo.InvariantCulture));
       // EffectDate has no unset state. If never assigned it is written as 01/01/0001.
-      SL.Add("EffectDate=" + EffectDate.ToString("MM/dd/yyyy"));
+      SL.Add("EffectDate=" + EffectDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
       SL.Add("CheckNumber=" + ((CheckNumber == null) ? "" : CheckNumber));
       SL.Add("Department=" + Department);
       SL.Add("Description=" + Description);

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Collections.Specialized;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
+using System.Globalization;
 using ForkliftImport;
 
 public static class BravarioServerConnect
@@ -116,16 +117,18 @@ public static class BravarioServerConnect
                         {
                             uint CopyIndex = 0;
 
-                            while (TotalBytesAvailable != 0)
+                            while (TotalBytesAvailable != 0 && CopyIndex < BufferSize)
                             {
                                 // The first read goes straight into Buffer at offset zero. Later
                                 // reads use a scratch array sized to what is still pending, and
-                                // that array is then copied in at CopyIndex.
+                                // that array is then copied in at CopyIndex. No read asks for more
+                                // than Buffer has room for, so a longer message is cut off.
+                                uint BytesToRead = Math.Min(TotalBytesAvailable, BufferSize - CopyIndex);
                                 byte[] TempBuffer = Buffer;
 
-                                if (CopyIndex != 0) TempBuffer = new byte[TotalBytesAvailable];
+                                if (CopyIndex != 0) TempBuffer = new byte[BytesToRead];
 
-                                if (!WindowsAPIFunctions.ReadFile(PipeHandle, TempBuffer, TotalBytesAvailable, out BytesRead, IntPtr.Zero))
+                                if (!WindowsAPIFunctions.ReadFile(PipeHandle, TempBuffer, BytesToRead, out BytesRead, IntPtr.Zero))
                                 {
                                     int LastError = Marshal.GetLastWin32Error();
                                     throw new BravarioServerConnectException("BravarioServerConnect.WaitForPipeData: ReadFile failed, GLE=" + LastError);
@@ -137,9 +140,9 @@ public static class BravarioServerConnect
                                     TempBuffer = null;
                                 }
 
-                                // The loop ends only when the bytes counted by PeekNamedPipe have
-                                // all been consumed. For example, 3000 available read as 2000 then
-                                // 1000 leaves CopyIndex at 3000.
+                                // The loop ends when the bytes counted by PeekNamedPipe have all
+                                // been consumed or Buffer is full. For example, 3000 available read
+                                // as 2000 then 1000 leaves CopyIndex at 3000.
                                 TotalBytesAvailable -= BytesRead;
                                 CopyIndex += BytesRead;
                             }
@@ -197,8 +200,8 @@ public static class BravarioServerConnect
     /// <summary>
     /// Retrieves a file in two channels. It asks the main pipe for the file, naming a fresh
     /// GUID-suffixed pipe, and opens that pipe once it appears. It then reads exactly FileSize
-    /// bytes into LocalFileName, and finally drains the main pipe's reply. Returns false without
-    /// throwing only when the main pipe never opened.
+    /// bytes into LocalFileName, and finally reads the main pipe's reply, throwing on an Exception
+    /// in it. Returns false without throwing only when the main pipe never opened.
     /// </summary>
     private static bool RetrieveFile(string ServerName,
                                      string Agency,
@@ -284,7 +287,7 @@ public static class BravarioServerConnect
                 {
                     Forklift.LogMessage(String.Format("CreateFile failed [2], GLE={0}", Marshal.GetLastWin32Error()));
                 }
-                else
+                else try
                 {
                     BytesWritten = 0;
 
@@ -381,7 +384,7 @@ public static class BravarioServerConnect
                             Forklift.LogMessage(String.Format("CreateFile failed [4], GLE={0}", GLE));
                             throw new BravarioServerConnectException("RetrieveFile: CreateFile failed, GLE=" + GLE);
                         }
-                        else
+                        else try
                         {
                             // The buffer is exactly FileSize bytes because WaitForPipeData is
                             // called with ReadFullBuffer. It therefore waits until the whole file
@@ -399,16 +402,23 @@ public static class BravarioServerConnect
 
                             Result = true;
                         }
-
-                        // Clean up the file pipe
-                        WindowsAPIFunctions.DisconnectNamedPipe(FilePipeHandle);
-                        WindowsAPIFunctions.CloseHandle(FilePipeHandle);
+                        finally
+                        {
+                            // Clean up the file pipe
+                            WindowsAPIFunctions.DisconnectNamedPipe(FilePipeHandle);
+                            WindowsAPIFunctions.CloseHandle(FilePipeHandle);
+                        }
 
                         // Read any error message the main pipe thinks we might have had
                         byte[] MessageBuffer = new byte[4096];
                         uint MessageBytes = 0;
                         WaitForPipeData(PipeHandle, MessageBuffer, 4096, ref MessageBytes, 10000, false);
                         string ReturnMessage = System.Text.Encoding.ASCII.GetString(MessageBuffer, 0, (int)MessageBytes);
+                        string ReturnException = BravarioUtilityFunctions.StringToCollection(ReturnMessage).Get("Exception");
+                        if (ReturnException != null && ReturnException != "")
+                        {
+                            throw new BravarioServerConnectException("RetrieveFile: " + ReturnException);
+                        }
                     } // success == write msg
                     else
                     {
@@ -416,11 +426,13 @@ public static class BravarioServerConnect
                         Forklift.LogMessage(String.Format("WriteFile failed, GLE={0}", GLE));
                         throw new BravarioServerConnectException("RetrieveFile: WriteFile failed, GLE=" + GLE);
                     }
-
+                } // if didn't create main pipe
+                finally
+                {
                     // Close main pipe
                     WindowsAPIFunctions.DisconnectNamedPipe(PipeHandle);
                     WindowsAPIFunctions.CloseHandle(PipeHandle);
-                } // if didn't create main pipe
+                }
             }
             catch (Exception E)
             {
@@ -524,35 +536,40 @@ public static class BravarioServerConnect
                     byte[] MessageToWrite = System.Text.Encoding.ASCII.GetBytes(Messages + "\0");
                     bool Succeeded = WindowsAPIFunctions.WriteFile(PipeHandle, MessageToWrite, (uint)Messages.Length, out BytesWritten, 0);
 
-                    if (Succeeded)
+                    try
                     {
-                        // Now we need to read reply, get the file
-                        byte[] InBuffer = new byte[4096];
-                        uint BytesRead = 0;
+                        if (Succeeded)
+                        {
+                            // Now we need to read reply, get the file
+                            byte[] InBuffer = new byte[4096];
+                            uint BytesRead = 0;
 
-                        // The reply must fit in one 4096-byte read. A longer reply is cut off and
-                        // only the first 4096 bytes are parsed.
-                        WaitForPipeData(PipeHandle, InBuffer, 4096, ref BytesRead, 10000, false);
-                        string TempString = System.Text.Encoding.ASCII.GetString(InBuffer, 0, (int)BytesRead);
-                        List<string> Reply = BravarioUtilityFunctions.BreakString(TempString);
+                            // The reply must fit in one 4096-byte read. A longer reply is cut off and
+                            // only the first 4096 bytes are parsed.
+                            WaitForPipeData(PipeHandle, InBuffer, 4096, ref BytesRead, 10000, false);
+                            string TempString = System.Text.Encoding.ASCII.GetString(InBuffer, 0, (int)BytesRead);
+                            List<string> Reply = BravarioUtilityFunctions.BreakString(TempString);
 
-                        FileName = GetOptionString("FileName", 0, "", Reply);
-                        // A FileSize value too large for int makes Int32.Parse throw
-                        // OverflowException. A negative value becomes a huge uint through the
-                        // cast, and the fetch then tries to allocate a buffer of that size.
-                        FileSize = (uint)GetOptionInteger("FileSize", 0, 0, Reply);
+                            FileName = GetOptionString("FileName", 0, "", Reply);
+                            // A FileSize value too large for int makes Int32.Parse throw
+                            // OverflowException. A negative value becomes a huge uint through the
+                            // cast, and the fetch then tries to allocate a buffer of that size.
+                            FileSize = (uint)GetOptionInteger("FileSize", 0, 0, Reply);
+                        }
+                        else
+                        {
+                            Forklift.LogMessage(String.Format("WriteFile failed, GLE={0}", Marshal.GetLastWin32Error()));
+                            GLE = unchecked((uint)Marshal.GetLastWin32Error());
+                            throw new BravarioServerConnectException("BravarioServerConnect.GetFileFramework: WriteFile failed, GLE=" + GLE);
+                        }
                     }
-                    else
+                    finally
                     {
-                        Forklift.LogMessage(String.Format("WriteFile failed, GLE={0}", Marshal.GetLastWin32Error()));
-                        GLE = unchecked((uint)Marshal.GetLastWin32Error());
-                        throw new BravarioServerConnectException("BravarioServerConnect.GetFileFramework: WriteFile failed, GLE=" + GLE);
+                        // The main pipe is closed before RetrieveFile opens a new connection to it,
+                        // also when the reply fails. That frees the instance for the second request.
+                        WindowsAPIFunctions.DisconnectNamedPipe(PipeHandle);
+                        WindowsAPIFunctions.CloseHandle(PipeHandle);
                     }
-
-                    // The main pipe is closed before RetrieveFile opens a new connection to it.
-                    // That frees the instance for the second request.
-                    WindowsAPIFunctions.DisconnectNamedPipe(PipeHandle);
-                    WindowsAPIFunctions.CloseHandle(PipeHandle);
 
                     // No fetch is tried when the server reports no file name or a zero size.
                     // FileName then comes back as "" and FileSize as the reported value.
@@ -593,8 +610,8 @@ public static class BravarioServerConnect
 
     /// <summary>
     /// Opens the main pipe, or the runner pipe when UseRunnerPipe is set. It sends the joined
-    /// Message and returns up to 4096 bytes of ASCII reply. A failed write is only logged, and the
-    /// result is then "". Agency is not used inside this method.
+    /// Message and returns up to 4096 bytes of ASCII reply. A failed write throws, as in
+    /// GetFileFramework. Agency is not used inside this method.
     /// </summary>
     public static string GetInformationFramework(String ServerName, String Agency, String[] Message, bool UseRunnerPipe = false)
     {
@@ -664,7 +681,7 @@ public static class BravarioServerConnect
                     GLE = unchecked((uint)Marshal.GetLastWin32Error());
                     throw new BravarioServerConnectException("BravarioServerConnect.GetInformationFramework: CreateFile failed, GLE=" + GLE);
                 }
-                else
+                else try
                 {
                     // Send the message
                     BytesWritten = 0;
@@ -680,7 +697,7 @@ public static class BravarioServerConnect
                         uint BytesRead = 0;
 
                         // A missing reply within 10 s throws out of WaitForPipeData. The handle is
-                        // then left open on that path.
+                        // still closed below on that path.
                         WaitForPipeData(PipeHandle, InBuffer, 4096, ref BytesRead, 10000, false);
 
                         Result = System.Text.Encoding.ASCII.GetString(InBuffer, 0, (int)BytesRead);
@@ -688,8 +705,12 @@ public static class BravarioServerConnect
                     else
                     {
                         Forklift.LogMessage(String.Format("WriteFile failed, GLE={0}", Marshal.GetLastWin32Error()));
+                        GLE = unchecked((uint)Marshal.GetLastWin32Error());
+                        throw new BravarioServerConnectException("BravarioServerConnect.GetInformationFramework: WriteFile failed, GLE=" + GLE);
                     }
-
+                }
+                finally
+                {
                     WindowsAPIFunctions.DisconnectNamedPipe(PipeHandle);
                     WindowsAPIFunctions.CloseHandle(PipeHandle);
                 }
@@ -1652,8 +1673,8 @@ public static class BravarioServerConnect
     }
 
     /// <summary>
-    /// This parses with the current culture, so a reply using '.' can fail or misread on a machine
-    /// whose decimal separator is ','.
+    /// This parses with the invariant culture, so a reply using '.' reads the same whatever the
+    /// machine's decimal separator.
     /// </summary>
     private static decimal GetOptionDecimal(String Name, int StartLine, decimal Default, List<String> Message)
     {
@@ -1661,7 +1682,7 @@ public static class BravarioServerConnect
         String tmpString = GetOptionString(Name, StartLine, "", Message);
 
         if (tmpString != "")
-            Result = Decimal.Parse(tmpString);
+            Result = Decimal.Parse(tmpString, CultureInfo.InvariantCulture);
 
         return Result;
     }

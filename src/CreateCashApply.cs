@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 public class CreateCashApply
 {
@@ -21,9 +22,9 @@ public class CreateCashApply
         SL.Add("Invoice" + Index.ToString() + "=" + Invoice);
         SL.Add("Installment" + Index.ToString() + "=" + Installment.ToString());
         SL.Add("Line" + Index.ToString() + "=" + Line.ToString());
-        // Decimal ToString follows the current culture, so the decimal separator depends on the
+        // Decimal ToString uses the invariant culture, so the decimal separator is '.' whatever the
         // machine settings.
-        SL.Add("Amount" + Index.ToString() + "=" + Amount.ToString());
+        SL.Add("Amount" + Index.ToString() + "=" + Amount.ToString(CultureInfo.InvariantCulture));
         SL.Add("ReverseLines" + Index.ToString() + "=" + (ReverseLines ? "T" : "F"));
         SL.Add("OverPay" + Index.ToString() + "=" + (OverPay ? "T" : "F"));
         SL.Add("ReconcileInvoice" + Index.ToString() + "=" + (ReconcileInvoice ? "T" : "F"));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 
 public class CreateCashData : CreateTransactionData
@@ -65,9 +66,9 @@ public class CreateCashData : CreateTransactionData
         SL.Add("SubGL=" + SubGL);
         SL.Add("Bank=" + Bank);
         SL.Add("Department=" + Department);
-        SL.Add("Amount=" + Amount.ToString());
-        // Custom format "MM/dd/yyyy" uses the current culture's date separator in place of "/".
-        SL.Add("EffectDate=" + EffectDate.ToString("MM/dd/yyyy"));
+        SL.Add("Amount=" + Amount.ToString(CultureInfo.InvariantCulture));
+        // Custom format "MM/dd/yyyy" with the invariant culture keeps "/" as the date separator.
+        SL.Add("EffectDate=" + EffectDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
         SL.Add("Transmittal=" + (Transmittal ? "T" : "F"));
         SL.Add("Policy=" + Policy);
         SL.Add("Company=" + Company);

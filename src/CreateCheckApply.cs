@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 public class CreateCheckApply
 {
@@ -23,8 +24,8 @@ public class CreateCheckApply
         SL.Add("OADepartment" + Index.ToString() + "=" + OADepartment);
         SL.Add("Installment" + Index.ToString() + "=" + Installment.ToString());
         SL.Add("Line" + Index.ToString() + "=" + Line.ToString());
-        // Amount uses the current culture's decimal format.
-        SL.Add("Amount" + Index.ToString() + "=" + Amount.ToString());
+        // Amount uses the invariant culture's decimal format.
+        SL.Add("Amount" + Index.ToString() + "=" + Amount.ToString(CultureInfo.InvariantCulture));
         SL.Add("ReconcileInvoice" + Index.ToString() + "=" + (ReconcileInvoice ? "T" : "F"));
         SL.Add("Producer2" + Index.ToString() + "=" + (Producer2 ? "T" : "F"));
     }

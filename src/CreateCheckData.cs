@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 
 public class CreateCheckData : CreateTransactionData
@@ -88,9 +89,9 @@ public class CreateCheckData : CreateTransactionData
         SL.Add("SubGL=" + SubGL);
         SL.Add("Description=" + Description);
         SL.Add("Department=" + Department);
-        SL.Add("OAAmount=" + OAAmount.ToString());
-        SL.Add("CheckDate=" + CheckDate.ToString("MM/dd/yyyy"));
-        SL.Add("PayableDate=" + PayableDate.ToString("MM/dd/yyyy"));
+        SL.Add("OAAmount=" + OAAmount.ToString(CultureInfo.InvariantCulture));
+        SL.Add("CheckDate=" + CheckDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
+        SL.Add("PayableDate=" + PayableDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
         // The enum is written by its member name, so renaming a member changes the text sent.
         SL.Add("PrintCheck=" + PrintCheck.ToString());
         SL.Add("ShowDetails=" + (ShowDetails ? "T" : "F"));

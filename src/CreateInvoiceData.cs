@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 
 
@@ -78,9 +79,9 @@ public class CreateInvoiceData : CreateTransactionData
         SL.Add("DirectBill=" + (DirectBill ? "T" : "F"));
         // The enum is written by its member name.
         SL.Add("PolicyType=" + PolicyType.ToString());
-        SL.Add("EffectDate=" + EffectDate.ToString("MM/dd/yyyy"));
-        SL.Add("EntryDate=" + EntryDate.ToString("MM/dd/yyyy"));
-        SL.Add("GLDate=" + GLDate.ToString("MM/dd/yyyy"));
+        SL.Add("EffectDate=" + EffectDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
+        SL.Add("EntryDate=" + EntryDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
+        SL.Add("GLDate=" + GLDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
         SL.Add("Reconciled=" + (Reconciled ? "T" : "F"));
         SL.Add("OverridePayee1=" + OverridePayee1);
         SL.Add("OverridePayee2=" + OverridePayee2);
@@ -89,7 +90,7 @@ public class CreateInvoiceData : CreateTransactionData
         // The key is spelled "Instalments" while the field is Installments; the receiver matches
         // the key exactly as written.
         SL.Add("Instalments=" + (Installments ? "T" : "F"));
-        SL.Add("FirstPayment=" + FirstPayment.ToString("MM/dd/yyyy"));
+        SL.Add("FirstPayment=" + FirstPayment.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
         SL.Add("InstallmentCount=" + InstallmentCount.ToString());
         SL.Add("StartOn=" + StartOn.ToString());
         SL.Add("MonthsBetween=" + MonthsBetween.ToString());

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 
 public class CreateInvoiceLine
 {
@@ -33,12 +34,12 @@ public class CreateInvoiceLine
         SL.Add("Producer1" + Line.ToString() + "=" + Producer1);
         SL.Add("Producer2" + Line.ToString() + "=" + Producer2);
         SL.Add("Transaction" + Line.ToString() + "=" + Transaction);
-        // The five amount fields use culture-dependent decimal formatting.
-        SL.Add("Amount" + Line.ToString() + "=" + Amount.ToString());
-        SL.Add("BrokerAmount" + Line.ToString() + "=" + BrokerAmount.ToString());
-        SL.Add("AgencyAmount" + Line.ToString() + "=" + AgencyAmount.ToString());
-        SL.Add("Producer1Amount" + Line.ToString() + "=" + Producer1Amount.ToString());
-        SL.Add("Producer2Amount" + Line.ToString() + "=" + Producer2Amount.ToString());
-        SL.Add("DownPayment" + Line.ToString() + "=" + DownPayment.ToString());
+        // The amount fields use invariant-culture decimal formatting.
+        SL.Add("Amount" + Line.ToString() + "=" + Amount.ToString(CultureInfo.InvariantCulture));
+        SL.Add("BrokerAmount" + Line.ToString() + "=" + BrokerAmount.ToString(CultureInfo.InvariantCulture));
+        SL.Add("AgencyAmount" + Line.ToString() + "=" + AgencyAmount.ToString(CultureInfo.InvariantCulture));
+        SL.Add("Producer1Amount" + Line.ToString() + "=" + Producer1Amount.ToString(CultureInfo.InvariantCulture));
+        SL.Add("Producer2Amount" + Line.ToString() + "=" + Producer2Amount.ToString(CultureInfo.InvariantCulture));
+        SL.Add("DownPayment" + Line.ToString() + "=" + DownPayment.ToString(CultureInfo.InvariantCulture));
     }
 }

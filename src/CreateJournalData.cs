@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 
 public class CreateJournalData : CreateTransactionData
@@ -74,8 +75,8 @@ public class CreateJournalData : CreateTransactionData
         SL.Add("Agency=" + Agency);
         SL.Add("GL=" + GL);
         SL.Add("SubGL=" + SubGL);
-        SL.Add("Amount=" + Amount.ToString());
-        SL.Add("EffectDate=" + EffectDate.ToString("MM/dd/yyyy"));
+        SL.Add("Amount=" + Amount.ToString(CultureInfo.InvariantCulture));
+        SL.Add("EffectDate=" + EffectDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
         SL.Add("Description=" + Description);
         SL.Add("ApplySide=" + ApplySide.ToString());
         SL.Add("Invoice=" + Invoice);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Data.OleDb;
+using System.Globalization;
 
 /// <summary>
 /// Holds the values for creating a policy and writes them out as name=value lines. The policy
@@ -639,18 +640,18 @@ public class CreatePolicyData : CreateTransactionData
       if (_ACM != null)
          SL.Add("ACM=" + _ACM.ToString());
       if (_AnnualizedAmt != null)
-         SL.Add("AnnualizedAmt=" + _AnnualizedAmt.ToString());
+         SL.Add("AnnualizedAmt=" + _AnnualizedAmt.Value.ToString(CultureInfo.InvariantCulture));
       if (_AnnualPercentageRate != null)
-         SL.Add("AnnualPercentageRate=" + _AnnualPercentageRate.ToString());
+         SL.Add("AnnualPercentageRate=" + _AnnualPercentageRate.Value.ToString(CultureInfo.InvariantCulture));
       // Time of day is kept for the binder only, written in 24-hour form, for example 14:05:00.
       // Every other date is written as MM/dd/yyyy.
       DateTime Date = _BinderEffectDateTime;
       // MM/dd/yyyy gives month before day, for example 03/07/2024 for 7 March. The "/" is a format
-      // character, so the current culture's date separator is used.
-      SL.Add("BinderEffectDate=" + Date.ToString("MM/dd/yyyy"));
-      SL.Add("BinderEffectTime=" + Date.ToString("HH:mm:ss"));
+      // character, so the invariant culture is given to keep it a slash.
+      SL.Add("BinderEffectDate=" + Date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
+      SL.Add("BinderEffectTime=" + Date.ToString("HH:mm:ss", CultureInfo.InvariantCulture));
       Date = _BinderExpireDate;
-      SL.Add("BinderExpireDate=" + Date.ToString("MM/dd/yyyy"));
+      SL.Add("BinderExpireDate=" + Date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
       if (_ClassCode != null)
          SL.Add("ClassCode=" + _ClassCode);
       if (_Client != null)
@@ -664,26 +665,26 @@ public class CreatePolicyData : CreateTransactionData
       // Booleans are written as T or F rather than True or False.
       if (_CopyTermDates != null)
          SL.Add("CopyTermDates=" + (((bool)_CopyTermDates) ? "T" : "F"));
-      // Decimals and enums use the default ToString. Decimals follow the current culture's decimal
-      // separator, and enums appear as their member names.
+      // Decimals use the invariant culture's '.' as decimal separator, and enums appear as their
+      // member names.
       if (_CurrentNonPremium != null)
-         SL.Add("CurrentNonPremium=" + _CurrentNonPremium.ToString());
+         SL.Add("CurrentNonPremium=" + _CurrentNonPremium.Value.ToString(CultureInfo.InvariantCulture));
       if (_CurrentPremium != null)
-         SL.Add("CurrentPremium=" + _CurrentPremium.ToString());
+         SL.Add("CurrentPremium=" + _CurrentPremium.Value.ToString(CultureInfo.InvariantCulture));
       if (_Department != null)
          SL.Add("Department=" + _Department);
       if (_DownPayment != null)
-         SL.Add("DownPayment=" + _DownPayment.ToString());
+         SL.Add("DownPayment=" + _DownPayment.Value.ToString(CultureInfo.InvariantCulture));
       Date = _EffectDate;
-      SL.Add("EffectDate=" + Date.ToString("MM/dd/yyyy"));
+      SL.Add("EffectDate=" + Date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
       Date = _EntryDate;
-      SL.Add("EntryDate=" + Date.ToString("MM/dd/yyyy"));
+      SL.Add("EntryDate=" + Date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
       Date = _ExpireDate;
-      SL.Add("ExpireDate=" + Date.ToString("MM/dd/yyyy"));
+      SL.Add("ExpireDate=" + Date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
       if (_FirstSeqCurrentNonPremium != null)
-         SL.Add("FirstSeqCurrentNonPremium=" + _FirstSeqCurrentNonPremium.ToString());
+         SL.Add("FirstSeqCurrentNonPremium=" + _FirstSeqCurrentNonPremium.Value.ToString(CultureInfo.InvariantCulture));
       if (_FirstSeqCurrentPremium != null)
-         SL.Add("FirstSeqCurrentPremium=" + _FirstSeqCurrentPremium.ToString());
+         SL.Add("FirstSeqCurrentPremium=" + _FirstSeqCurrentPremium.Value.ToString(CultureInfo.InvariantCulture));
       if (_Invoice != null)
          SL.Add("Invoice=" + _Invoice.ToString());
       if (_NamedInsured != null)
@@ -695,11 +696,11 @@ public class CreatePolicyData : CreateTransactionData
       if (_Operator != null)
          SL.Add("Operator=" + _Operator);
       Date = _OverrideAnnualDate;
-      SL.Add("OverrideAnnualDate=" + Date.ToString("MM/dd/yyyy"));
+      SL.Add("OverrideAnnualDate=" + Date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
       if (_OverrideAnnualized != null)
          SL.Add("OverrideAnnualized=" + _OverrideAnnualized);
       Date = _PayableDate;
-      SL.Add("PayableDate=" + Date.ToString("MM/dd/yyyy"));
+      SL.Add("PayableDate=" + Date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
       // This check goes through the Policy property, so its outcome depends on FNumber as set by
       // the base class.
       if (Policy != null)
@@ -714,7 +715,7 @@ public class CreatePolicyData : CreateTransactionData
       if (_PriorCarrierName != null)
          SL.Add("PriorCarrierName=" + _PriorCarrierName);
       Date = _PriorExpireDate;
-      SL.Add("PriorExpireDate=" + Date.ToString("MM/dd/yyyy"));
+      SL.Add("PriorExpireDate=" + Date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
       if (_PriorPolicy != null)
          SL.Add("PriorPolicy=" + _PriorPolicy);
       if (_Producer != null)
@@ -728,9 +729,9 @@ public class CreatePolicyData : CreateTransactionData
       if (_TagDescription != null)
          SL.Add("TagDescription=" + _TagDescription);
       Date = _TermEffectDate;
-      SL.Add("TermEffectDate=" + Date.ToString("MM/dd/yyyy"));
+      SL.Add("TermEffectDate=" + Date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
       Date = _TermExpireDate;
-      SL.Add("TermExpireDate=" + Date.ToString("MM/dd/yyyy"));
+      SL.Add("TermExpireDate=" + Date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
       if (_ToInvoice != null)
          SL.Add("ToInvoice=" + (((bool)_ToInvoice) ? "T" : "F"));
       if (_Transaction != null)

@@ -60,7 +60,11 @@ public static class MDBUtilityLog
         Forklift.EnterFunction("MDBUtilityLog.cs", 126, 1, string.Format("MDBUtilityLog.WriteToMDBUtilityLog(Flags={0}, S=\"{1}\")", Flags, S));
         // A call made from inside a write on the same thread (for example from the callback or the
         // database log) is dropped, not queued; a write on another thread waits for LockString.
-        if (Recursed) return;
+        if (Recursed)
+        {
+            Forklift.ExitFunction();
+            return;
+        }
         try
         {
             lock (LockString)
@@ -79,9 +83,10 @@ public static class MDBUtilityLog
                     Recursed = false;
                     for (int i = 0; i < SL.Length; i++)
                     {
-                        // Splitting on '\r' leaves the '\n' at the start of every later piece;
-                        // "a\r\nb" gives "a" and "\nb", and the '\n' is removed here.
-                        if (i > 0) SL[i] = SL[i].Substring(1); //bump off the escape, which came from the \r.
+                        // Splitting on '\r' leaves the '\n' at the start of a later piece;
+                        // "a\r\nb" gives "a" and "\nb", and the '\n' is removed here. A piece
+                        // after a bare '\r' keeps its first character.
+                        if (i > 0 && SL[i].StartsWith("\n")) SL[i] = SL[i].Substring(1); //bump off the escape, which came from the \r.
                         WriteToMDBUtilityLog(Flags, SL[i], SourceID);
                     }
                 }
@@ -153,10 +158,9 @@ public static class MDBUtilityLog
         {
             // Always cleared, even if a sink throws, so later calls are not dropped forever.
             Recursed = false;
+            // Every EnterFunction above is matched, also when a sink throws.
+            Forklift.ExitFunction();
         }
-        // ExitFunction is skipped when the guard returns early or an exception propagates, so
-        // Enter and Exit calls are then unmatched.
-        Forklift.ExitFunction();
     }
 
     public static void WriteToMDBUtilityLog(int Flags, string S)

@@ -44,9 +44,9 @@ public static class SilentBravarioConfiguration
     //BOOLEAN
     public static bool GetSetting(string FileName, string Section, string Name, bool Default)
     {
-        // Only the exact text "1" counts as true; a missing key gives false and Default is never
-        // used.
-        return GetSetting(FileName, Section, Name, "") == "1";
+        // Only the exact text "1" counts as true; a missing or empty key gives Default.
+        var stringValue = GetSetting(FileName, Section, Name, "");
+        return stringValue == "" ? Default : stringValue == "1";
     }
 
 

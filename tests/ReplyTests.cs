@@ -43,4 +43,13 @@ public class ReplyTests
         BravarioServerConnect.CreateCheck(".", Check);
         Assert.Equal("", Check.Number);
     }
+
+    [Fact]
+    public void ALongReplyIsCutOffAtTheBuffer()
+    {
+        ServeOnce("1|BuildNumber=9.1|Padding=" + new string('x', 5000));
+        var Reply = BravarioServerConnect.GetBuildNumber(".", "01");
+        Assert.Equal("9.1", Reply.Get("BuildNumber"));
+        Assert.Equal(4096 - "1|BuildNumber=9.1|Padding=".Length, Reply.Get("Padding").Length);
+    }
 }

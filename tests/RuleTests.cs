@@ -19,7 +19,7 @@ public class RuleTests
         Assert.Equal(5, SilentBravarioConfiguration.GetSetting(Ini, "Settings", "Missing", 5));
         Assert.True(SilentBravarioConfiguration.GetSetting(Ini, "Settings", "On", false));
         Assert.False(SilentBravarioConfiguration.GetSetting(Ini, "Settings", "Off", true));
-        Assert.False(SilentBravarioConfiguration.GetSetting(Ini, "Settings", "Missing", true));
+        Assert.True(SilentBravarioConfiguration.GetSetting(Ini, "Settings", "Missing", true));
     }
 
     [Fact]

@@ -37,7 +37,8 @@ public class StartupTests
     [Fact]
     public void AutoStartsTheServerMonitorAndBounceWatcherFromTheIni()
     {
-        string Programs = TestRoot.MakePrograms(TestRoot.NewAgency(), "Monitor Silent Bravario Server=1\nWatch For Bounce Requests=1\n");
+        // A box that the ini leaves out is set too.
+        string Programs = TestRoot.MakePrograms(TestRoot.NewAgency(), "Monitor Silent Bravario Server=1\n");
         using (var CyriNex = TestRoot.StartCyriNex(Programs, "-auto test.ini"))
         {
             string Log = TestRoot.WaitFor(TestRoot.Log(Programs), "Starting Bravario, PID=");
@@ -58,7 +59,7 @@ public class StartupTests
     [Fact]
     public void KeepRunningWithTheWindowShownSurvivesRepeatedKills()
     {
-        string Programs = TestRoot.MakePrograms(TestRoot.NewAgency(), "");
+        string Programs = TestRoot.MakePrograms(TestRoot.NewAgency(), "Monitor Silent Bravario Server=0\nWatch For Bounce Requests=0\n");
         using (var CyriNex = TestRoot.StartCyriNex(Programs, "-auto test.ini"))
         {
             int Server = 0;

@@ -4,7 +4,8 @@
  *
  * A named pipe \\server\pipe\NAME is a Unix-domain stream socket /tmp/kernel32-pipes/NAME.
  * Every WriteFile sends one message with its length in front, so the reader sees messages as
- * a message-mode pipe gives them. Failures set errno to the Win32 error code, which Mono hands
+ * a message-mode pipe gives them (a client's handle reads a long message in parts, as byte mode
+ * does). Failures set errno to the Win32 error code, which Mono hands
  * to Marshal.GetLastWin32Error.
  */
 #define _GNU_SOURCE
@@ -327,6 +328,8 @@ int ReadFile(intptr_t h, unsigned char *buffer, uint32_t size, uint32_t *bytes_r
     *bytes_read = (uint32_t)n;
     if (n < (size_t)first_length(p)) {
         consume(p, n);
+        /* A handle from CreateFile reads in byte mode: the rest of the message waits. */
+        if (!p->server) return 1;
         errno = ERROR_MORE_DATA;
         return 0;
     }

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.Text;
 using System.Threading;
 
@@ -61,7 +62,7 @@ public static class SilentBravarioServerStandIn
     static decimal Amount(NameValueCollection Values, string Name)
     {
         string Value = Values.Get(Name);
-        return string.IsNullOrEmpty(Value) ? 0m : decimal.Parse(Value);
+        return string.IsNullOrEmpty(Value) ? 0m : decimal.Parse(Value, CultureInfo.InvariantCulture);
     }
 
     static string Describe(string Command, NameValueCollection Values)
@@ -129,8 +130,8 @@ public static class SilentBravarioServerStandIn
         string Policy = string.IsNullOrEmpty(Values.Get("Policy")) ? "P" + NextNumber("CreatePolicy") : Values.Get("Policy");
         int PolicySeq = int.Parse(Values.Get("PolicySeq")) + 1;
         return new List<string> { "Result=OK", "Number=" + Policy, "Policy=" + Policy, "PolicySeq=" + PolicySeq,
-            "TotalPremium=" + (Amount(Values, "CurrentPremium") + Amount(Values, "FirstSeqCurrentPremium")),
-            "TotalNonpremium=" + (Amount(Values, "CurrentNonPremium") + Amount(Values, "FirstSeqCurrentNonPremium")),
+            "TotalPremium=" + (Amount(Values, "CurrentPremium") + Amount(Values, "FirstSeqCurrentPremium")).ToString(CultureInfo.InvariantCulture),
+            "TotalNonpremium=" + (Amount(Values, "CurrentNonPremium") + Amount(Values, "FirstSeqCurrentNonPremium")).ToString(CultureInfo.InvariantCulture),
             "MadeNewSequence=" + (PolicySeq > 1 ? "T" : "F"),
             "PolicyNotes=Sequence " + PolicySeq + " of " + Policy + " for client " + Values.Get("Client") };
     }
