@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Xunit;
@@ -10,6 +11,12 @@ public class MainFormTests
     {
         using (MainForm Main = new MainForm())
         {
+            // A server that has exited but is not cleared yet is not killed again.
+            Main.Form.Bravario = Process.Start("true");
+            Main.Form.Bravario.WaitForExit();
+            Main.Click("btnDontAskNicely_Click");
+            Main.Form.Bravario = null;
+
             Main.Box("chkKeepSilentBravarioServerRunning").Checked = true;
             int First = Main.WaitForServer(1);
             Assert.True(Main.Box("chkMonitorSilentBravarioServer").Enabled);
@@ -75,6 +82,16 @@ public class MainFormTests
             Main.Box("chkKeepSilentBravarioServerRunning").Checked = true;
             int First = Main.WaitForServer(1);
             Main.Box("chkWatchForBounceRequests").Checked = true;
+            Thread.Sleep(300);
+            // The runner pipe has 10 instances; each watcher that the box stops closes its own.
+            for (int i = 0; i < 10; i++)
+            {
+                Thread Watcher = Main.Form.WaitForBounce;
+                Main.Box("chkWatchForBounceRequests").Checked = false;
+                Assert.True(Watcher.Join(5000));
+                Main.Box("chkWatchForBounceRequests").Checked = true;
+                Thread.Sleep(300);
+            }
             Thread.Sleep(1000);
             Assert.Equal("OK", BravarioServerConnect.RequestRestart(".", Main.Agency).Get("Result"));
             Assert.NotEqual(First, Main.WaitForServer(2));

@@ -152,7 +152,8 @@ namespace CyriNex
                         // Because the value is lower-cased, the ini, -epath= and -pdir= paths are
                         // also stored in lower case.
                         TempPath = Args[i].ToLower();
-                        // An empty argument makes TempPath[0] throw IndexOutOfRangeException.
+                        // An empty argument is skipped.
+                        if (TempPath == "") continue;
                         if (TempPath[0] == '/' && TempPath.Length > 1)
                             TempPath = '-' + TempPath.Substring(1);
                         if (TempPath == "-auto")
@@ -225,6 +226,7 @@ namespace CyriNex
                             {
                                 MDBUtilityLog.WriteToMDBUtilityLog(11, "Silent Bravario master ini specifies empfiles " + TempPath + " which does not exist, exiting");
                                 Application.Exit();
+                                return;
                             }
                         }
                         // If the master ini names no Empfiles entry, EmpfilesIniFileName is still
@@ -242,6 +244,7 @@ namespace CyriNex
                             {
                                 MDBUtilityLog.WriteToMDBUtilityLog(11, "Silent Bravario master ini specifies tas.ini " + TempPath + " which does not exist, exiting");
                                 Application.Exit();
+                                return;
                             }
                         }
                         TempPath = SilentBravarioConfiguration.GetSetting(MasterSilentBravarioIni, "AMI Login", "Agency", "");
@@ -269,6 +272,7 @@ namespace CyriNex
                     {
                         MDBUtilityLog.WriteToMDBUtilityLog(11, "Silent Bravario master ini " + MasterSilentBravarioIni + " not found, exiting");
                         Application.Exit();
+                        return;
                     }
                     // A mismatch with the working directory is only logged. BravarioExe is started
                     // relative to the working directory unless it is a full path.
@@ -430,12 +434,13 @@ namespace CyriNex
         /// </summary>
         private void WaitForBounceRequests()
         {
+            IntPtr RunnerPipe = new IntPtr(-1);
             try
             {
                 Forklift.EnterFunction("frmMain.WaitForBounceRequests()", true, "D:\\Source\\C#\\Tests\\CyriNex\\MainForm.cs", 287);
                 try
                 {
-                    IntPtr RunnerPipe = WindowsAPIFunctions.CreateNamedPipe("\\\\.\\pipe\\AMIBravarioRunnerConnection5C7FD6A1-B9B4-4E02-993F-79F46927E1FB",
+                    RunnerPipe = WindowsAPIFunctions.CreateNamedPipe("\\\\.\\pipe\\AMIBravarioRunnerConnection5C7FD6A1-B9B4-4E02-993F-79F46927E1FB",
                                                                             0x80080003,
                                                                             6,
                                                                             10, 4096, 4096, 0, 0);
@@ -473,7 +478,9 @@ namespace CyriNex
                             if (ConnectStatus)
                             {
                                 ConnectStatus = WindowsAPIFunctions.ReadFile(RunnerPipe, cBuffer, AvailBytes, out cbBytesReadorLeftThisMsg, IntPtr.Zero);
-                                if (ConnectStatus && Bravario != null)
+                                // The field is read once, as KeepBravarioServerRunning may clear it.
+                                Process Server = Bravario;
+                                if (ConnectStatus && Server != null)
                                 {
                                     // Only the first byte is tested, so any message beginning with
                                     // 'B' counts as a bounce request and the rest of the message
@@ -484,7 +491,7 @@ namespace CyriNex
                                         // has already been restarted by KeepBravarioServerRunning
                                         // can be told apart from the old one that is still
                                         // running. Only a matching PID leads to the kill.
-                                        int OldPID = Bravario.Id;
+                                        int OldPID = Server.Id;
                                         // RequestRestart waits for a reply, so it is
                                         // answered before the bounce.
                                         byte[] Reply = System.Text.Encoding.ASCII.GetBytes("1|Result=OK");
@@ -495,7 +502,8 @@ namespace CyriNex
                                         // seconds.
                                         btnSilentBravarioServerExit_Click(this, null);
                                         System.Threading.Thread.Sleep(3000);        // Wait for Silent Bravario
-                                        if (Bravario != null && Bravario.Id == OldPID)
+                                        Server = Bravario;
+                                        if (Server != null && Server.Id == OldPID)
                                         {
                                             MDBUtilityLog.WriteToMDBUtilityLog(67, "WaitForBounceRequests: Apparently it hasn't exited, forcing Silent Bravario Server to terminate", "MF.332");
                                             btnDontAskNicely_Click(this, null);
@@ -511,6 +519,10 @@ namespace CyriNex
                                         // At most 256 bytes of the unknown message are logged.
                                         MDBUtilityLog.WriteToMDBUtilityLog(71, "WaitForBounceRequests: Unknown message recieved: " + System.Text.Encoding.ASCII.GetString(cBuffer, 0, (int)(cbBytesReadorLeftThisMsg > 256 ? 256 : cbBytesReadorLeftThisMsg)), "MF.337");
                                     }
+                                }
+                                else if (ConnectStatus)
+                                {
+                                    MDBUtilityLog.WriteToMDBUtilityLog(71, "WaitForBounceRequests: No Silent Bravario Server is running, message ignored", "MF.339");
                                 }
                                 else
                                 {
@@ -558,6 +570,9 @@ namespace CyriNex
             }
             finally
             {
+                // The pipe instance is closed also when the thread is aborted, so that unchecking
+                // and checking the box again does not use up the pipe's instances.
+                if (RunnerPipe != new IntPtr(-1)) WindowsAPIFunctions.CloseHandle(RunnerPipe);
                 Forklift.ExitFunction();
             }
         }
@@ -758,11 +773,14 @@ namespace CyriNex
                     // This is also called from the worker threads. Killing the process ends
                     // WaitForExit in KeepBravarioServerRunning, which then starts a replacement
                     // while its box is still checked.
-                    if (Bravario != null)     // Kill Silent Bravario
+                    // The field is read once, as KeepBravarioServerRunning may clear it, and a process
+                    // that has already exited is not killed again.
+                    Process Server = Bravario;
+                    if (Server != null)     // Kill Silent Bravario
                     {
-                        lock (Bravario)
+                        lock (Server)
                         {
-                            Bravario.Kill();
+                            if (!Server.HasExited) Server.Kill();
                         }
                     }
                 }
@@ -866,7 +884,7 @@ namespace CyriNex
                     {
                         // The server is asked to sleep for SleepSeconds, converted to
                         // milliseconds. For example, 15 becomes 15000.
-                        BravarioServerConnect.BravarioServerSleep(".", "01", SleepSeconds * 1000);
+                        BravarioServerConnect.BravarioServerSleep(".", MasterSilentBravarioAgency, SleepSeconds * 1000);
                     }
                     catch (Exception ERR)
                     {

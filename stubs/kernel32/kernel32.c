@@ -171,13 +171,22 @@ intptr_t CreateNamedPipe(const char *name, uint32_t open_mode, uint32_t pipe_mod
     char path[sizeof(((struct sockaddr_un *)0)->sun_path)];
     struct sockaddr_un addr;
     int listen_fd = -1, i;
+    uint32_t instances = 0;
     intptr_t h;
     pipe_path(name, path, sizeof(path));
-    /* A further instance of a name this process serves shares its listening socket. */
+    /* A further instance of a name this process serves shares its listening socket; there are at
+       most max_instances of them open (255 is unlimited). */
     pthread_mutex_lock(&table_lock);
     for (i = 0; i < MAX_HANDLES; i++)
-        if (handles[i].used && handles[i].server && strcmp(handles[i].path, path) == 0) listen_fd = handles[i].listen_fd;
+        if (handles[i].used && handles[i].server && strcmp(handles[i].path, path) == 0) {
+            listen_fd = handles[i].listen_fd;
+            instances++;
+        }
     pthread_mutex_unlock(&table_lock);
+    if (max_instances != 255 && instances >= max_instances) {
+        errno = ERROR_PIPE_BUSY;
+        return -1;
+    }
     if (listen_fd < 0) {
         mkdir(PIPE_DIR, 0777);
         listen_fd = socket(AF_UNIX, SOCK_STREAM | SOCK_CLOEXEC, 0);
