@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
+using System.Runtime.InteropServices;
+using System.Text;
 using Xunit;
 
 public class RuleTests
@@ -69,5 +71,18 @@ public class RuleTests
         Assert.Contains("Exit Result=T\n", Trace.Substring(Trace.IndexOf(Marker)));
         Assert.DoesNotContain("silenced " + Marker, Trace);
         Assert.Contains("Exception System.InvalidOperationException: boom " + Marker, Trace);
+
+        // The library's answers reach the caller: a call stack written into the buffer, the
+        // indentation and a truncated text.
+        int Indent = Marshal.PtrToStringAnsi(ForkliftImport.Forklift.FunctionIndent()).Length;
+        ForkliftImport.Forklift.EnterFunction("outer " + Marker);
+        ForkliftImport.Forklift.EnterFunction("inner", false);
+        StringBuilder Stack = new StringBuilder(256);
+        ForkliftImport.Forklift.GenerateCallStack(Stack, Stack.Capacity, 0, 1);
+        Assert.StartsWith("inner\nouter " + Marker + "\n", Stack.ToString());
+        Assert.Equal(Indent + 4, Marshal.PtrToStringAnsi(ForkliftImport.Forklift.FunctionIndent()).Length);
+        ForkliftImport.Forklift.ExitFunction();
+        ForkliftImport.Forklift.ExitFunction();
+        Assert.Equal("abc...", Marshal.PtrToStringAnsi(ForkliftImport.Forklift.TruncateString("abcdefghij", 6, ForkliftImport.Forklift.TS_ELLIPSES)));
     }
 }

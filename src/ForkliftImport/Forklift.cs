@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace ForkliftImport {
     public static class Forklift {
@@ -47,18 +48,18 @@ namespace ForkliftImport {
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_set_exit_message@8")]
         public static extern void SetExitMessage(int Handle, [MarshalAs(StringType)] string Message);
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_is_logged@4")]
-        public static extern void IsLogged(int Handle);
+        public static extern int IsLogged(int Handle);
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_recurse_level@4")]
-        public static extern void RecurseLevel(int Handle);
+        public static extern int RecurseLevel(int Handle);
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_function_nest_depth@4")]
-        public static extern void FunctionNestDepth(int Handle);
+        public static extern int FunctionNestDepth(int Handle);
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_dump_call_stack@4")]
         public static extern void DumpCallStack(bool ShowAll);
         /// <summary>
         /// The native side writes into Buffer, and BufferLength gives its size in characters.
         /// </summary>
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_generate_call_stack@16")]
-        public static extern void GenerateCallStack([MarshalAs(StringType)] string Buffer, int BufferLength, int OmitTop, int ShowAll);
+        public static extern void GenerateCallStack(StringBuilder Buffer, int BufferLength, int OmitTop, int ShowAll);
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_dump_profile_report@0")]
         public static extern void DumpProfileReport();
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_log_message@4")]
@@ -67,8 +68,12 @@ namespace ForkliftImport {
         public static extern void LogMessageNoNL([MarshalAs(StringType)] string Text);
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_dump_memory@8")]
         public static extern void DumpMemory(IntPtr Start, int Length);
+        /// <summary>
+        /// FunctionIndent and TruncateString return the library's own ANSI text, which
+        /// Marshal.PtrToStringAnsi reads.
+        /// </summary>
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_function_indent@0")]
-        public static extern byte[] FunctionIndent();
+        public static extern IntPtr FunctionIndent();
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_indent_more@0")]
         public static extern void IndentMore();
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_indent_less@0")]
@@ -82,7 +87,7 @@ namespace ForkliftImport {
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_log_function_time@0")]
         public static extern void LogFunctionTime();
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_truncate_string@12")]
-        public static extern byte[] TruncateString([MarshalAs(StringType)] string Text, int Length, int Options);
+        public static extern IntPtr TruncateString([MarshalAs(StringType)] string Text, int Length, int Options);
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_is_log_constructed@0")]
         public static extern int IsLogConstructed();
         [DllImport("fklftgls.dll", CharSet = CharSet.Ansi, EntryPoint = "_debug_log_flush@0")]
@@ -139,9 +144,8 @@ namespace ForkliftImport {
             RawExitFunction(0);
         }
         public static void ExitFunction(System.Collections.Specialized.NameValueCollection Returning) {
-            // String concatenation with an array prints the array's type name, not the keys
-            // themselves.
-            SetExitMessage(0, "Result=" + Returning?.AllKeys);
+            // The keys are logged, joined by commas.
+            SetExitMessage(0, "Result=" + (Returning == null ? "" : String.Join(",", Returning.AllKeys)));
             RawExitFunction(0);
         }
         /// <summary>

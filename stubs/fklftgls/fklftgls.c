@@ -1,6 +1,6 @@
 /*
  * Stand-in for fklftgls.dll, the Forklift debug-log library, for Mono on Linux: only the entry
- * points that the code calls (App.config maps their decorated names to these). It writes a trace
+ * points that the code and its tests call (App.config maps their decorated names to these). It writes a trace
  * of function entries, exit messages and messages to forklift.log in the working folder, each
  * line indented by its thread's nesting. DLL_LOG_NOTHING silences it, and an entry made with
  * Log=0 is not written, nor is its exit.
@@ -13,6 +13,8 @@
 #include <sys/syscall.h>
 
 #define DLL_LOG_NOTHING 1
+#define TS_PRINTABLE 2
+#define TS_ELLIPSES 4
 #define MAX_DEPTH 256
 
 static FILE *log_file;
@@ -23,6 +25,8 @@ static __thread int depth;
 static __thread char *frames[MAX_DEPTH];
 static __thread int logged[MAX_DEPTH];
 static __thread char exit_message[1024];
+static __thread char indent[2 * MAX_DEPTH + 1];
+static __thread char truncated[1024];
 
 static void write_line(int indent, const char *prefix, const char *text)
 {
@@ -80,6 +84,42 @@ void dump_call_stack(int show_all)
     write_line(depth, "Call stack:", "");
     for (i = depth - 1; i >= 0; i--)
         if (i < MAX_DEPTH && (show_all || logged[i])) write_line(depth + 1, "", frames[i]);
+}
+
+/* The thread's frames, innermost first and less the omit_top innermost, one a line. */
+void generate_call_stack(char *buffer, int length, int omit_top, int show_all)
+{
+    int i;
+    size_t used = 0;
+    if (length <= 0) return;
+    buffer[0] = 0;
+    for (i = depth - 1 - omit_top; i >= 0; i--)
+        if (i < MAX_DEPTH && (show_all || logged[i]) && used < (size_t)length)
+            used += snprintf(buffer + used, length - used, "%s\n", frames[i]);
+}
+
+/* Two spaces for each frame the thread is in. */
+const char *function_indent(void)
+{
+    int n = depth < MAX_DEPTH ? depth : MAX_DEPTH;
+    memset(indent, ' ', 2 * n);
+    indent[2 * n] = 0;
+    return indent;
+}
+
+/* Text cut to length; TS_PRINTABLE shows control characters as '.', TS_ELLIPSES ends a cut
+   text with "...". */
+const char *truncate_string(const char *text, int length, int options)
+{
+    size_t i, n = strlen(text == NULL ? "" : text);
+    snprintf(truncated, sizeof(truncated), "%s", text == NULL ? "" : text);
+    if (options & TS_PRINTABLE)
+        for (i = 0; truncated[i]; i++) if ((unsigned char)truncated[i] < 32) truncated[i] = '.';
+    if (length >= 0 && (size_t)length < n && (size_t)length < sizeof(truncated)) {
+        truncated[length] = 0;
+        if ((options & TS_ELLIPSES) && length >= 3) memcpy(truncated + length - 3, "...", 3);
+    }
+    return truncated;
 }
 
 void debug_log_set_level(int value) { level = value; }
