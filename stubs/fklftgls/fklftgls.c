@@ -1,8 +1,8 @@
 /*
  * Stand-in for fklftgls.dll, the Forklift debug-log library, for Mono on Linux: only the entry
- * points that the code and its tests call (App.config maps their decorated names to these). It writes a trace
- * of function entries, exit messages and messages to forklift.log in the working folder, each
- * line indented by its thread's nesting. DLL_LOG_NOTHING silences it, and an entry made with
+ * points that the code and its tests call (App.config maps their decorated names to these). It
+ * writes a trace of function entries, exit messages and messages to forklift.log in the working
+ * folder, each line indented by its thread's nesting. DLL_LOG_NOTHING silences it, and an entry made with
  * Log=0 is not written, nor is its exit.
  */
 #include <pthread.h>
@@ -13,7 +13,6 @@
 #include <sys/syscall.h>
 
 #define DLL_LOG_NOTHING 1
-#define TS_PRINTABLE 2
 #define TS_ELLIPSES 4
 #define MAX_DEPTH 256
 
@@ -107,14 +106,11 @@ const char *function_indent(void)
     return indent;
 }
 
-/* Text cut to length; TS_PRINTABLE shows control characters as '.', TS_ELLIPSES ends a cut
-   text with "...". */
+/* Text cut to length; with TS_ELLIPSES a cut text ends with "...". */
 const char *truncate_string(const char *text, int length, int options)
 {
-    size_t i, n = strlen(text == NULL ? "" : text);
+    size_t n = strlen(text == NULL ? "" : text);
     snprintf(truncated, sizeof(truncated), "%s", text == NULL ? "" : text);
-    if (options & TS_PRINTABLE)
-        for (i = 0; truncated[i]; i++) if ((unsigned char)truncated[i] < 32) truncated[i] = '.';
     if (length >= 0 && (size_t)length < n && (size_t)length < sizeof(truncated)) {
         truncated[length] = 0;
         if ((options & TS_ELLIPSES) && length >= 3) memcpy(truncated + length - 3, "...", 3);
