@@ -331,10 +331,10 @@ public static class MDBUtilityLog
     private static string LogLine(double Elapsed, int Flags, string S)
     {
         // The file line has fixed-width columns: date and time, elapsed (10), level (6),
-        // machine.user (31), tag (4), a constant field, then indentation and text.
+        // machine.user (31), tag (4), the build number, then indentation and text.
         return DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") +
             GetElapsed(Elapsed).PadLeft(10) +
-            GetLevel(Flags).PadLeft(6) + GetUserId().PadLeft(31) + " |" + MDUProgramTag.PadLeft(4) + "|" + 10113.ToString() + "| " + GetIndentation() + S + "\r\n";
+            GetLevel(Flags).PadLeft(6) + GetUserId().PadLeft(31) + " |" + MDUProgramTag.PadLeft(4) + "|" + BuildNumber.Number.ToString() + "| " + GetIndentation() + S + "\r\n";
     }
 
 

@@ -43,9 +43,9 @@ namespace CyriNex
             InitializeComponent();
             MDBUtilityLog.SetProgramTag(PROGRAM_TAG);
             StartTime = DateTime.Now;
-            this.Text = this.Text + " - Build 10113.4";
+            this.Text = this.Text + " - Build " + BuildNumber.DisplayNumber;
             Forklift.StartDebugLog("SOFTWARE\\Example Vendor\\Forklift Dll Default", "D:\\Source\\C#\\Tests\\NamedPipeTester\\NamedPipeTester\\bin\\Debug\\debug.ini", "D:\\Source\\C#\\Tests\\NamedPipeTester\\NamedPipeTester\\bin\\Debug\\debug_files.ini");
-            Forklift.DebugLogSetParanoia(3);
+            Forklift.DebugLogSetParanoia(Forklift.DP_ULTRA_PARANOID);
             Forklift.EnterFunction("frmMain.MainForm(...)", true, "D:\\Source\\C#\\Tests\\CyriNex\\MainForm.cs", 54);
             Forklift.ExitFunction(0);
         }
@@ -440,7 +440,7 @@ namespace CyriNex
                 Forklift.EnterFunction("frmMain.WaitForBounceRequests()", true, "D:\\Source\\C#\\Tests\\CyriNex\\MainForm.cs", 287);
                 try
                 {
-                    RunnerPipe = WindowsAPIFunctions.CreateNamedPipe("\\\\.\\pipe\\AMIBravarioRunnerConnection5C7FD6A1-B9B4-4E02-993F-79F46927E1FB",
+                    RunnerPipe = WindowsAPIFunctions.CreateNamedPipe("\\\\.\\pipe\\" + BravarioServerConnect.RunnerPipe,
                                                                             0x80080003,
                                                                             6,
                                                                             10, 4096, 4096, 0, 0);
