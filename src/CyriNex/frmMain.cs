@@ -108,7 +108,7 @@ namespace CyriNex
                     string[] Args = System.Environment.GetCommandLineArgs();
                     mmoLog.Text = "";
                     MDBUtilityLog.SetMemoComponent(mmoLog);
-                    MDBUtilityLog.WriteToMDBUtilityLog(1, "================== CyriNex Starting");
+                    MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile, "================== CyriNex Starting");
                     // The working directory is treated as the programs folder. The root
                     // (EmpirePath) is its parent if the folder is named "programs". Otherwise it
                     // is the first of the working directory and its parent that holds data,
@@ -189,7 +189,7 @@ namespace CyriNex
                         }
                         else // Unknown command line parameter
                         {
-                            MDBUtilityLog.WriteToMDBUtilityLog(7, "Unknown option: " + Args[i]);
+                            MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfWarning, "Unknown option: " + Args[i]);
                         }
                     }
                     // SetPaths runs only after every argument has been parsed, so that -epath,
@@ -213,18 +213,18 @@ namespace CyriNex
                     }
                     if (File.Exists(MasterSilentBravarioIni))
                     {
-                        MDBUtilityLog.WriteToMDBUtilityLog(3, "Silent Bravario configuration file " + MasterSilentBravarioIni);
+                        MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow, "Silent Bravario configuration file " + MasterSilentBravarioIni);
                         TempPath = SilentBravarioConfiguration.GetSetting(MasterSilentBravarioIni, "Files", "Empfiles", "");
                         if (TempPath != "")
                         {
                             if (File.Exists(TempPath))
                             {
                                 EmpfilesIniFileName = TempPath;
-                                MDBUtilityLog.WriteToMDBUtilityLog(3, "Using empfiles " + EmpfilesIniFileName + " from Silent Bravario master ini ");
+                                MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow, "Using empfiles " + EmpfilesIniFileName + " from Silent Bravario master ini ");
                             }
                             else
                             {
-                                MDBUtilityLog.WriteToMDBUtilityLog(11, "Silent Bravario master ini specifies empfiles " + TempPath + " which does not exist, exiting");
+                                MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfError, "Silent Bravario master ini specifies empfiles " + TempPath + " which does not exist, exiting");
                                 Application.Exit();
                                 return;
                             }
@@ -238,11 +238,11 @@ namespace CyriNex
                             if (File.Exists(TempPath))
                             {
                                 TasIniFileName = TempPath;
-                                MDBUtilityLog.WriteToMDBUtilityLog(3, "Using tas.ini " + TasIniFileName + " from Silent Bravario master ini ");
+                                MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow, "Using tas.ini " + TasIniFileName + " from Silent Bravario master ini ");
                             }
                             else
                             {
-                                MDBUtilityLog.WriteToMDBUtilityLog(11, "Silent Bravario master ini specifies tas.ini " + TempPath + " which does not exist, exiting");
+                                MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfError, "Silent Bravario master ini specifies tas.ini " + TempPath + " which does not exist, exiting");
                                 Application.Exit();
                                 return;
                             }
@@ -266,11 +266,11 @@ namespace CyriNex
                         btnSleep15Seconds.Text = "Tell Silent Bravario Server To Sleep For " + SleepSeconds.ToString() + " Seconds";
                         BravarioStartupSeconds = SilentBravarioConfiguration.GetSetting(MasterSilentBravarioIni, "Settings", "Bravario Startup Seconds", 15);
                         MonitorDelaySeconds = SilentBravarioConfiguration.GetSetting(MasterSilentBravarioIni, "Settings", "Monitor Delay Seconds", 5);
-                        MDBUtilityLog.WriteToMDBUtilityLog(3, "BravarioStartupSeconds=" + BravarioStartupSeconds.ToString() + ", MonitorDelaySeconds=" + MonitorDelaySeconds.ToString());
+                        MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow, "BravarioStartupSeconds=" + BravarioStartupSeconds.ToString() + ", MonitorDelaySeconds=" + MonitorDelaySeconds.ToString());
                     }
                     else
                     {
-                        MDBUtilityLog.WriteToMDBUtilityLog(11, "Silent Bravario master ini " + MasterSilentBravarioIni + " not found, exiting");
+                        MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfError, "Silent Bravario master ini " + MasterSilentBravarioIni + " not found, exiting");
                         Application.Exit();
                         return;
                     }
@@ -278,7 +278,7 @@ namespace CyriNex
                     // relative to the working directory unless it is a full path.
                     if ((EmpirePath + "\\" + ProgramsDir).Replace("\\\\", "\\").ToLower() != Environment.CurrentDirectory.ToLower())
                     {
-                        MDBUtilityLog.WriteToMDBUtilityLog(3, "The current working directory is " + Environment.CurrentDirectory + " (vs programs directory, " + (EmpirePath + "\\" + ProgramsDir).Replace("\\\\", "\\") + ")");
+                        MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow, "The current working directory is " + Environment.CurrentDirectory + " (vs programs directory, " + (EmpirePath + "\\" + ProgramsDir).Replace("\\\\", "\\") + ")");
                     }
                     MDBUtilityLog.DLLogAgency = MasterSilentBravarioAgency;
                     MDBUtilityLog.DLLogOperator = MasterSilentBravarioOperator;
@@ -344,7 +344,7 @@ namespace CyriNex
                     MonitorSilentBravarioThread = null;
                 }
             }
-            MDBUtilityLog.WriteToMDBUtilityLog(65, "================== CyriNex Exit", "MF.237");
+            MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWriteToDLLog, "================== CyriNex Exit", "MF.237");
             Application.Exit();
         }
 
@@ -373,11 +373,11 @@ namespace CyriNex
                             if (Bravario == null)
                             {
                                 Bravario = Process.Start(BravarioExe, BravarioArguments);
-                                MDBUtilityLog.WriteToMDBUtilityLog(67, "Starting Bravario, PID=" + Bravario.Id.ToString() + ", Command line: " + BravarioExe + " " + BravarioArguments, "MF.253");
+                                MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfWriteToDLLog, "Starting Bravario, PID=" + Bravario.Id.ToString() + ", Command line: " + BravarioExe + " " + BravarioArguments, "MF.253");
                             }
                             else
                             {
-                                MDBUtilityLog.WriteToMDBUtilityLog(67, "Using existing Bravario, PID=" + Bravario.Id.ToString() + ", Command line: " + BravarioExe + " " + BravarioArguments, "MF.255");
+                                MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfWriteToDLLog, "Using existing Bravario, PID=" + Bravario.Id.ToString() + ", Command line: " + BravarioExe + " " + BravarioArguments, "MF.255");
                             }
                             try
                             {
@@ -396,11 +396,11 @@ namespace CyriNex
                             // this one was waiting.
                             if (Bravario == null)
                             {
-                                MDBUtilityLog.WriteToMDBUtilityLog(67, "Bravario Exited, Bravario variable is null, Elapsed time " + WatchElapsedTime.Elapsed.ToString(@"hh\:mm\:ss"), "MF.267");
+                                MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfWriteToDLLog, "Bravario Exited, Bravario variable is null, Elapsed time " + WatchElapsedTime.Elapsed.ToString(@"hh\:mm\:ss"), "MF.267");
                             }
                             else
                             {
-                                MDBUtilityLog.WriteToMDBUtilityLog(67, "Bravario Exited, PID=" + Bravario.Id.ToString() + " Returned " + Bravario.ExitCode.ToString() + " CPU " + Bravario.TotalProcessorTime.ToString() + " Elapsed time " + WatchElapsedTime.Elapsed.ToString(@"hh\:mm\:ss"), "MF.269");
+                                MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfWriteToDLLog, "Bravario Exited, PID=" + Bravario.Id.ToString() + " Returned " + Bravario.ExitCode.ToString() + " CPU " + Bravario.TotalProcessorTime.ToString() + " Elapsed time " + WatchElapsedTime.Elapsed.ToString(@"hh\:mm\:ss"), "MF.269");
                             }
                             // Bravario is cleared so that the next pass of the loop starts a fresh
                             // process instead of waiting on the one that has already exited.
@@ -496,7 +496,7 @@ namespace CyriNex
                                         // answered before the bounce.
                                         byte[] Reply = System.Text.Encoding.ASCII.GetBytes("1|Result=OK");
                                         WindowsAPIFunctions.WriteFile(RunnerPipe, Reply, (uint)Reply.Length, out cbBytesReadorLeftThisMsg, 0);
-                                        MDBUtilityLog.WriteToMDBUtilityLog(67, "WaitForBounceRequests: Sending an exit request to Silent Bravario Server", "MF.328");
+                                        MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfWriteToDLLog, "WaitForBounceRequests: Sending an exit request to Silent Bravario Server", "MF.328");
                                         // The exit request is tried first and the kill below is
                                         // used only if the process is still the same one after 3
                                         // seconds.
@@ -505,7 +505,7 @@ namespace CyriNex
                                         Server = Bravario;
                                         if (Server != null && Server.Id == OldPID)
                                         {
-                                            MDBUtilityLog.WriteToMDBUtilityLog(67, "WaitForBounceRequests: Apparently it hasn't exited, forcing Silent Bravario Server to terminate", "MF.332");
+                                            MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfWriteToDLLog, "WaitForBounceRequests: Apparently it hasn't exited, forcing Silent Bravario Server to terminate", "MF.332");
                                             btnDontAskNicely_Click(this, null);
                                         }
                                         // This waits for the replacement started by
@@ -517,23 +517,23 @@ namespace CyriNex
                                     else
                                     {
                                         // At most 256 bytes of the unknown message are logged.
-                                        MDBUtilityLog.WriteToMDBUtilityLog(71, "WaitForBounceRequests: Unknown message recieved: " + System.Text.Encoding.ASCII.GetString(cBuffer, 0, (int)(cbBytesReadorLeftThisMsg > 256 ? 256 : cbBytesReadorLeftThisMsg)), "MF.337");
+                                        MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfWarning | MDBUtilityLog.lfWriteToDLLog, "WaitForBounceRequests: Unknown message recieved: " + System.Text.Encoding.ASCII.GetString(cBuffer, 0, (int)(cbBytesReadorLeftThisMsg > 256 ? 256 : cbBytesReadorLeftThisMsg)), "MF.337");
                                     }
                                 }
                                 else if (ConnectStatus)
                                 {
-                                    MDBUtilityLog.WriteToMDBUtilityLog(71, "WaitForBounceRequests: No Silent Bravario Server is running, message ignored", "MF.339");
+                                    MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfWarning | MDBUtilityLog.lfWriteToDLLog, "WaitForBounceRequests: No Silent Bravario Server is running, message ignored", "MF.339");
                                 }
                                 else
                                 {
                                     LastError = Marshal.GetLastWin32Error();
-                                    MDBUtilityLog.WriteToMDBUtilityLog(75, "WaitForBounceRequests ReadFile failed, GLE=" + LastError.ToString(), "MF.341");
+                                    MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfError | MDBUtilityLog.lfWriteToDLLog, "WaitForBounceRequests ReadFile failed, GLE=" + LastError.ToString(), "MF.341");
                                 }
                             }
                             else
                             {
                                 LastError = Marshal.GetLastWin32Error();
-                                MDBUtilityLog.WriteToMDBUtilityLog(75, "WaitForBounceRequests PeekNamedPipe failed, GLE=" + LastError.ToString(), "MF.345");
+                                MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfError | MDBUtilityLog.lfWriteToDLLog, "WaitForBounceRequests PeekNamedPipe failed, GLE=" + LastError.ToString(), "MF.345");
                             }
                         }
                         else
@@ -547,13 +547,13 @@ namespace CyriNex
                                 if (!ConnectStatus)
                                 {
                                     LastError = Marshal.GetLastWin32Error();
-                                    MDBUtilityLog.WriteToMDBUtilityLog(75, "WaitForBounceRequests DisconnectNamedPipe failed, GLE=" + LastError.ToString(), "MF.352");
+                                    MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfError | MDBUtilityLog.lfWriteToDLLog, "WaitForBounceRequests DisconnectNamedPipe failed, GLE=" + LastError.ToString(), "MF.352");
                                 }
                             }
                             else
                             {
                                 LastError = Marshal.GetLastWin32Error();
-                                MDBUtilityLog.WriteToMDBUtilityLog(75, "WaitForBounceRequests ConnectNamedPipe failed, GLE=" + LastError.ToString(), "MF.356");
+                                MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfError | MDBUtilityLog.lfWriteToDLLog, "WaitForBounceRequests ConnectNamedPipe failed, GLE=" + LastError.ToString(), "MF.356");
                             }
                         }
                         // The 500 ms pause keeps the loop from spinning when ConnectNamedPipe
@@ -606,13 +606,13 @@ namespace CyriNex
                                 else
                                 {
                                     FailCount++;
-                                    MDBUtilityLog.WriteToMDBUtilityLog(75, "MonitorSilentBravario: NologPing returned blank string", "MF.384");
+                                    MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfError | MDBUtilityLog.lfWriteToDLLog, "MonitorSilentBravario: NologPing returned blank string", "MF.384");
                                 }
                             }
                             catch (Exception ERR) when (!(ERR is ThreadAbortException))
                             {
                                 FailCount++;
-                                MDBUtilityLog.WriteToMDBUtilityLog(75, "MonitorSilentBravario: NologPing exception: " + ERR.GetType().ToString() + " " + ERR.Message, "MF.388");
+                                MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfError | MDBUtilityLog.lfWriteToDLLog, "MonitorSilentBravario: NologPing exception: " + ERR.GetType().ToString() + " " + ERR.Message, "MF.388");
                             }
                             // After 3 consecutive failures the server is killed, and
                             // KeepBravarioServerRunning restarts it. For example, with
@@ -620,7 +620,7 @@ namespace CyriNex
                             // ping times after the server stops answering.
                             if (FailCount >= 3)
                             {
-                                MDBUtilityLog.WriteToMDBUtilityLog(75, "MonitorSilentBravario: ErrorCount is 3, restarting Silent Bravario Server", "MF.391");
+                                MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfError | MDBUtilityLog.lfWriteToDLLog, "MonitorSilentBravario: ErrorCount is 3, restarting Silent Bravario Server", "MF.391");
                                 btnDontAskNicely_Click(this, null);
                                 // The pause gives the restarted server BravarioStartupSeconds to
                                 // come up, so that its startup time is not counted as more failed
@@ -635,7 +635,7 @@ namespace CyriNex
                     }
                     catch (Exception ERR) when (!(ERR is ThreadAbortException))
                     {
-                        MDBUtilityLog.WriteToMDBUtilityLog(75, "MonitorSilentBravario: Exception: " + ERR.GetType().ToString() + " " + ERR.Message, "MF.399");
+                        MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfError | MDBUtilityLog.lfWriteToDLLog, "MonitorSilentBravario: Exception: " + ERR.GetType().ToString() + " " + ERR.Message, "MF.399");
                     }
                 }
                 catch (Exception ERR)
@@ -664,9 +664,9 @@ namespace CyriNex
                     }
                     catch (Exception ERR)
                     {
-                        MDBUtilityLog.WriteToMDBUtilityLog(75, "GetBuildNumber exception: " + ERR.GetType().ToString() + " " + ERR.Message, "MF.418");
+                        MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfError | MDBUtilityLog.lfWriteToDLLog, "GetBuildNumber exception: " + ERR.GetType().ToString() + " " + ERR.Message, "MF.418");
                     }
-                    MDBUtilityLog.WriteToMDBUtilityLog(67, "Bravario build numbers: " + Response, "MF.420");
+                    MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfWriteToDLLog, "Bravario build numbers: " + Response, "MF.420");
                 }
                 catch (Exception ERR)
                 {
@@ -691,7 +691,7 @@ namespace CyriNex
                 Forklift.EnterFunction("frmMain.btnSilentBravarioServerExit_Click(...)", true, "D:\\Source\\C#\\Tests\\CyriNex\\MainForm.cs", 430);
                 try
                 {
-                    MDBUtilityLog.WriteToMDBUtilityLog(67, "Asking Silent Bravario to exit", "MF.434");
+                    MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfWriteToDLLog, "Asking Silent Bravario to exit", "MF.434");
                     string Response = "";
                     try
                     {
@@ -699,9 +699,9 @@ namespace CyriNex
                     }
                     catch (Exception ERR)
                     {
-                        MDBUtilityLog.WriteToMDBUtilityLog(75, "BravarioServerExit exception: " + ERR.GetType().ToString() + " " + ERR.Message, "MF.439");
+                        MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfError | MDBUtilityLog.lfWriteToDLLog, "BravarioServerExit exception: " + ERR.GetType().ToString() + " " + ERR.Message, "MF.439");
                     }
-                    MDBUtilityLog.WriteToMDBUtilityLog(67, "Silent Bravario exit request response: " + Response, "MF.441");
+                    MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfWriteToDLLog, "Silent Bravario exit request response: " + Response, "MF.441");
                 }
                 catch (Exception ERR)
                 {
@@ -879,7 +879,7 @@ namespace CyriNex
                 Forklift.EnterFunction("frmMain.btnSleep15Seconds_Click(...)", true, "D:\\Source\\C#\\Tests\\CyriNex\\MainForm.cs", 552);
                 try
                 {
-                    MDBUtilityLog.WriteToMDBUtilityLog(67, "Asking Silent Bravario Server to sleep for " + SleepSeconds.ToString() + " seconds", "MF.553");
+                    MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfWriteToDLLog, "Asking Silent Bravario Server to sleep for " + SleepSeconds.ToString() + " seconds", "MF.553");
                     try
                     {
                         // The server is asked to sleep for SleepSeconds, converted to
@@ -888,7 +888,7 @@ namespace CyriNex
                     }
                     catch (Exception ERR)
                     {
-                        MDBUtilityLog.WriteToMDBUtilityLog(67, "Exception in sleep request, presumably a timeout: " + ERR.GetType().ToString() + " " + ERR.Message, "MF.557");
+                        MDBUtilityLog.WriteToMDBUtilityLog(MDBUtilityLog.lfFile | MDBUtilityLog.lfWindow | MDBUtilityLog.lfWriteToDLLog, "Exception in sleep request, presumably a timeout: " + ERR.GetType().ToString() + " " + ERR.Message, "MF.557");
                     }
                 }
                 catch (Exception ERR)
