@@ -62,8 +62,7 @@ public static class BravarioServerConnect
             return String.Format("{0}{1}", PipeRoot, PipeAppend);
         else
         {
-            string PipePath = "";
-            return String.Format("\\\\{0}\\pipe\\{1}{2}{3}", ServerName, PipePath, PipeRoot, PipeAppend);
+            return String.Format("\\\\{0}\\pipe\\{1}{2}", ServerName, PipeRoot, PipeAppend);
         }
     }
 
@@ -1545,7 +1544,6 @@ public static class BravarioServerConnect
                 for (int i = 0; i < NewMessage.Count; i++) Message[i] = NewMessage[i];
 
                 string TempString = BravarioServerConnect.GetInformationFramework(ServerName, "", Message, false);
-                // Return is parsed here but not read later.
                 List<string> Return = BravarioUtilityFunctions.BreakString(TempString);
 
                 // SetNumber always runs, so a reply without "Number" overwrites any existing
@@ -1612,7 +1610,6 @@ public static class BravarioServerConnect
                 for (int i = 0; i < NewMessage.Count; i++) Message[i] = NewMessage[i];
 
                 string TempString = BravarioServerConnect.GetInformationFramework(ServerName, "", Message, false);
-                List<string> Return = BravarioUtilityFunctions.BreakString(TempString);
 
                 BravarioUtilityFunctions.FillCollection(Result, TempString);
             }

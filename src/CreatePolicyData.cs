@@ -645,13 +645,11 @@ public class CreatePolicyData : CreateTransactionData
          SL.Add("AnnualPercentageRate=" + _AnnualPercentageRate.Value.ToString(CultureInfo.InvariantCulture));
       // Time of day is kept for the binder only, written in 24-hour form, for example 14:05:00.
       // Every other date is written as MM/dd/yyyy.
-      DateTime Date = _BinderEffectDateTime;
       // MM/dd/yyyy gives month before day, for example 03/07/2024 for 7 March. The "/" is a format
       // character, so the invariant culture is given to keep it a slash.
-      SL.Add("BinderEffectDate=" + Date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
-      SL.Add("BinderEffectTime=" + Date.ToString("HH:mm:ss", CultureInfo.InvariantCulture));
-      Date = _BinderExpireDate;
-      SL.Add("BinderExpireDate=" + Date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
+      SL.Add("BinderEffectDate=" + _BinderEffectDateTime.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
+      SL.Add("BinderEffectTime=" + _BinderEffectDateTime.ToString("HH:mm:ss", CultureInfo.InvariantCulture));
+      SL.Add("BinderExpireDate=" + _BinderExpireDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
       if (_ClassCode != null)
          SL.Add("ClassCode=" + _ClassCode);
       if (_Client != null)
@@ -675,12 +673,9 @@ public class CreatePolicyData : CreateTransactionData
          SL.Add("Department=" + _Department);
       if (_DownPayment != null)
          SL.Add("DownPayment=" + _DownPayment.Value.ToString(CultureInfo.InvariantCulture));
-      Date = _EffectDate;
-      SL.Add("EffectDate=" + Date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
-      Date = _EntryDate;
-      SL.Add("EntryDate=" + Date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
-      Date = _ExpireDate;
-      SL.Add("ExpireDate=" + Date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
+      SL.Add("EffectDate=" + _EffectDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
+      SL.Add("EntryDate=" + _EntryDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
+      SL.Add("ExpireDate=" + _ExpireDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
       if (_FirstSeqCurrentNonPremium != null)
          SL.Add("FirstSeqCurrentNonPremium=" + _FirstSeqCurrentNonPremium.Value.ToString(CultureInfo.InvariantCulture));
       if (_FirstSeqCurrentPremium != null)
@@ -695,12 +690,10 @@ public class CreatePolicyData : CreateTransactionData
          SL.Add("Open=" + (((bool)_Open) ? "T" : "F"));
       if (_Operator != null)
          SL.Add("Operator=" + _Operator);
-      Date = _OverrideAnnualDate;
-      SL.Add("OverrideAnnualDate=" + Date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
+      SL.Add("OverrideAnnualDate=" + _OverrideAnnualDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
       if (_OverrideAnnualized != null)
          SL.Add("OverrideAnnualized=" + _OverrideAnnualized);
-      Date = _PayableDate;
-      SL.Add("PayableDate=" + Date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
+      SL.Add("PayableDate=" + _PayableDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
       // This check goes through the Policy property, so its outcome depends on FNumber as set by
       // the base class.
       if (Policy != null)
@@ -714,8 +707,7 @@ public class CreatePolicyData : CreateTransactionData
          SL.Add("PrevAnnualAmt=" + _PrevAnnualAmt);
       if (_PriorCarrierName != null)
          SL.Add("PriorCarrierName=" + _PriorCarrierName);
-      Date = _PriorExpireDate;
-      SL.Add("PriorExpireDate=" + Date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
+      SL.Add("PriorExpireDate=" + _PriorExpireDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
       if (_PriorPolicy != null)
          SL.Add("PriorPolicy=" + _PriorPolicy);
       if (_Producer != null)
@@ -728,10 +720,8 @@ public class CreatePolicyData : CreateTransactionData
          SL.Add("SubClassCode=" + _SubClassCode);
       if (_TagDescription != null)
          SL.Add("TagDescription=" + _TagDescription);
-      Date = _TermEffectDate;
-      SL.Add("TermEffectDate=" + Date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
-      Date = _TermExpireDate;
-      SL.Add("TermExpireDate=" + Date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
+      SL.Add("TermEffectDate=" + _TermEffectDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
+      SL.Add("TermExpireDate=" + _TermExpireDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
       if (_ToInvoice != null)
          SL.Add("ToInvoice=" + (((bool)_ToInvoice) ? "T" : "F"));
       if (_Transaction != null)
