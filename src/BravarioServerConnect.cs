@@ -72,11 +72,11 @@ public static class BravarioServerConnect
     /// </summary>
     private static void CheckReturns(NameValueCollection NVC)
     {
-        string This = NVC.Get("Exception");
+        string ServerException = NVC.Get("Exception");
 
-        if (This != null && This != "")
+        if (ServerException != null && ServerException != "")
         {
-            Forklift.LogMessage("Bravario pipe call returned exception: " + This);
+            Forklift.LogMessage("Bravario pipe call returned exception: " + ServerException);
         }
     }
 
